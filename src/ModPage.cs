@@ -1,0 +1,11 @@
+namespace LethalModManager;
+
+public class ModPage
+{
+    
+}
+
+public class ModListPage
+{
+    
+}
