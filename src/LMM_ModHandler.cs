@@ -174,7 +174,7 @@ internal static class LMM_ModHandler
     /// </summary>
     public static void CreateProfile(string ProfileName, bool TempProfile = false)
     {
-        string Directory = ProfileName == "Main Directory" ? ".\\BepInEx" : ".\\LethalModManager\\" + (TempProfile ? "TempProfiles" : "Profiles") + "\\" + ProfileName + "\\BepInEx";
+        string Directory = ProfileName == "Main Directory" ? Path.Combine(".", "BepInEx") : Path.Combine(".", "LethalModManager", TempProfile ? "TempProfiles" : "Profiles", ProfileName, "BepInEx");
         if (System.IO.Directory.Exists(Directory)) return;
         DirectoryInfo ModManagerDirectory = System.IO.Directory.CreateDirectory(Directory);
         ModManagerDirectory.CreateSubdirectory("cache");
@@ -239,7 +239,7 @@ internal static class LMM_ModHandler
     /// Refresh when the cached API file is missing, older than UpdateTime minutes, or empty. With
     /// UpdateTime 60, a file written at 10:00 is stale from 11:00.
     /// </summary>
-    public static bool IsTimeToUpdate() { return !File.Exists(".\\LethalModManager\\ThunderstoreAPI.json") || File.GetLastWriteTime(".\\LethalModManager\\ThunderstoreAPI.json").AddMinutes(ModManager.UpdateTime.Value) <= DateTime.Now || File.ReadAllBytes(".\\LethalModManager\\ThunderstoreAPI.json").Length == 0; }
+    public static bool IsTimeToUpdate() { return !File.Exists(Path.Combine(".", "LethalModManager", "ThunderstoreAPI.json")) || File.GetLastWriteTime(Path.Combine(".", "LethalModManager", "ThunderstoreAPI.json")).AddMinutes(ModManager.UpdateTime.Value) <= DateTime.Now || File.ReadAllBytes(Path.Combine(".", "LethalModManager", "ThunderstoreAPI.json")).Length == 0; }
 
     /// <summary>
     /// Flattens a version's dependency tree into name → (mod, depth). Direct dependencies have
@@ -247,7 +247,7 @@ internal static class LMM_ModHandler
     /// VersionListing.FilteredDependencies.
     /// </summary>
     public static Dictionary<string, (ModInfo Mod, int Depth)>? GetFilteredDependencies(VersionListing ModVersion) {
-        var Dependencies = ModVersion.FilteredDependencies?.ToDictionary(x => x.Key.Full_Name, x => (x.Key, x.Value));
+        Dictionary<string, (ModInfo Mod, int Depth)>? Dependencies = ModVersion.FilteredDependencies?.ToDictionary(x => x.Key.Full_Name, x => (x.Key, x.Value));
         if (Dependencies is not null) return Dependencies;
 
         Dependencies = [];
@@ -438,8 +438,8 @@ internal static class LMM_ModHandler
         // A started update runs in the background. The read below may therefore still use the
         // previous file, or return early if no file exists yet.
         if (UpdateData || IsTimeToUpdate()) UpdateThunderstoreData();
-        if (!File.Exists(".\\LethalModManager\\ThunderstoreAPI.json")) return;
-        using StreamReader ResultReader = new(".\\LethalModManager\\ThunderstoreAPI.json");
+        if (!File.Exists(Path.Combine(".", "LethalModManager", "ThunderstoreAPI.json"))) return;
+        using StreamReader ResultReader = new(Path.Combine(".", "LethalModManager", "ThunderstoreAPI.json"));
         SetThunderstoreData(ResultReader);
     }
 
@@ -464,7 +464,7 @@ internal static class LMM_ModHandler
                 ModManager.MLS.LogWarning("1/3: STARTED DOWNLOADING THUNDERSTORE API DATA TO FILE.");
                 await API;
                 using Stream Result = API.Result;
-                using FileStream ThunderstoreAPI = File.Create(".\\LethalModManager\\ThunderstoreAPI.json");
+                using FileStream ThunderstoreAPI = File.Create(Path.Combine(".", "LethalModManager", "ThunderstoreAPI.json"));
                 await Result.CopyToAsync(ThunderstoreAPI);
                 await ThunderstoreAPI.DisposeAsync();
                 await Result.DisposeAsync();
@@ -473,7 +473,7 @@ internal static class LMM_ModHandler
                 // while it is set.
                 DownloadingData = false;
                 ModManager.MLS.LogWarning("2/3: DONE DOWNLOADING THUNDERSTORE API DATA TO FILE, SETTING DATA TO LMM.");
-                using var ResultReader = new StreamReader(File.OpenRead(".\\LethalModManager\\ThunderstoreAPI.json"));
+                using var ResultReader = new StreamReader(File.OpenRead(Path.Combine(".", "LethalModManager", "ThunderstoreAPI.json")));
                 await Task.Run(() => SetThunderstoreData(ResultReader));
                 ModManager.MLS.LogWarning("3/3: DONE SETTING THUNDERSTORE API DATA.");
             }
@@ -522,9 +522,9 @@ internal static class LMM_ModHandler
                 };
                 ModListing.Versions.Add(ModVersionListing);
 
-                if (File.Exists(PluginDirectory.FullName + "\\manifest.json"))
+                if (File.Exists(Path.Combine(PluginDirectory.FullName, "manifest.json")))
                 {
-                    var NewModVersion = JsonConvert.DeserializeObject<ModManifestV1>(File.ReadAllText(PluginDirectory.FullName + "\\manifest.json"));
+                    var NewModVersion = JsonConvert.DeserializeObject<ModManifestV1>(File.ReadAllText(Path.Combine(PluginDirectory.FullName, "manifest.json")));
                     if (NewModVersion is null) continue;
                     ModVersionListing.Version = NewModVersion.Version;
                     ModVersionListing.Desc = NewModVersion?.Desc;
@@ -543,8 +543,8 @@ internal static class LMM_ModHandler
         {
             // A disabled mod keeps its manifest renamed to "manifest.json.old". Folders with
             // neither file are not treated as mods.
-            bool Enabled = File.Exists(PluginDirectory.FullName + "\\manifest.json");
-            string ManifestURI = Enabled ? (PluginDirectory.FullName + "\\manifest.json") : (PluginDirectory.FullName + "\\manifest.json.old");
+            bool Enabled = File.Exists(Path.Combine(PluginDirectory.FullName, "manifest.json"));
+            string ManifestURI = Enabled ? (Path.Combine(PluginDirectory.FullName, "manifest.json")) : (Path.Combine(PluginDirectory.FullName, "manifest.json.old"));
             if (!File.Exists(ManifestURI)) { continue; }
             ModInfo DirModInfo = ModInfo.Parse(PluginDirectory.Name);
             // Entries already found through loaded plugins keep their data.
@@ -556,7 +556,7 @@ internal static class LMM_ModHandler
             Mods.TryAdd(DirModInfo.Full_Name, ModVersion);
         }
         // This portion handles patchers.
-        foreach (string IsolatedPatch in Directory.GetDirectories(AltPluginsFolder.Parent.FullName + "\\patchers"))
+        foreach (string IsolatedPatch in Directory.GetDirectories(Path.Combine(AltPluginsFolder.Parent.FullName, "patchers")))
         {
             // A patcher or core mod counts as disabled when any file in its folder carries the
             // ".old" suffix.
@@ -567,7 +567,7 @@ internal static class LMM_ModHandler
             ModVersion.UserEnabled = Enabled;
         }
         // This portion handles cores.
-        foreach (string IsolatedCore in Directory.GetDirectories(AltPluginsFolder.Parent.FullName + "\\core"))
+        foreach (string IsolatedCore in Directory.GetDirectories(Path.Combine(AltPluginsFolder.Parent.FullName, "core")))
         {
             bool Enabled = Directory.GetFiles(IsolatedCore, "*.old", SearchOption.AllDirectories).Length == 0;
             DirectoryInfo IsolatedCoreDirectory = new(IsolatedCore);

@@ -357,7 +357,7 @@ namespace LethalModManager
             Downloads.text = ModManager.SpecificModVersionDownloads.Value ? ModVersion?.Downloads.ToString("N0") ?? "-" : ModListing?.Downloads.ToString("N0") ?? "-";
             // The Dependents count comes from the version or the whole listing depending on one
             // setting, and which counter is used depends on ModpackVersionCheck.
-            Dependents.text = (ModManager.SpecificModVersionDependents.Value ? ModVersion : ModListing) != null
+            Dependents.text = (ModManager.SpecificModVersionDependents.Value ? (object)ModVersion : ModListing) != null
                 ? (ModManager.ModpackVersionCheck.Value switch
                 {
                     DependentVersionChecks.All => ModManager.SpecificModVersionDependents.Value ? ModVersion.Dependents : ModListing.Dependents,
@@ -405,7 +405,7 @@ namespace LethalModManager
             // Each label is prefixed by install state: "Installed " when the matching user mod is
             // enabled, "Inactive " when it is disabled, and "Downloaded " when only the zip exists
             // in ModStorage.
-            if (VersionsList != null && ModListing != null) VersionDropdown.AddOptions(VersionsList.Select(x => $"{((LMM_ModHandler.UserMods.FirstOrDefault(y => $"{y.Key}-{y.Value.Version}" == x.Full_Version).Value?.UserEnabled) switch { true => "Installed ", false => "Inactive ", _ => File.Exists($".\\LethalModManager\\ModStorage\\{x.Full_Version}.zip") ? "Downloaded " : "" })}Version: {x.Version}").ToList());
+            if (VersionsList != null && ModListing != null) VersionDropdown.AddOptions(VersionsList.Select(x => $"{((LMM_ModHandler.UserMods.FirstOrDefault(y => $"{y.Key}-{y.Value.Version}" == x.Full_Version).Value?.UserEnabled) switch { true => "Installed ", false => "Inactive ", _ => File.Exists(Path.Combine(".", "LethalModManager", "ModStorage", $"{x.Full_Version}.zip")) ? "Downloaded " : "" })}Version: {x.Version}").ToList());
             // The dropdown index only lines up with VersionsList because the options are built
             // from the same list in the same sorted order.
             if (VersionsList != null && ModVersion != null) VersionDropdown.SetValueWithoutNotify(VersionsList.IndexOf(ModVersion));

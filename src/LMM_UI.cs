@@ -714,7 +714,7 @@ namespace LethalModManager
                     while (NewFile.Success)
                     {
                         ModManager.MLS.LogWarning(NewFile.Index);
-                        string FilePath = MT3DPath + "\\BepInEx\\" + NewFile.Value[4..^1].Replace('/', '\\');
+                        string FilePath = Path.Combine(MT3DPath, "BepInEx", NewFile.Value[4..^1].Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar));
                         // Content starts right after the header, so the cursor must be taken
                         // before NextMatch replaces NewFile.
                         int cursor = NewFile.Index + NewFile.Length;
@@ -769,7 +769,7 @@ namespace LethalModManager
                 LMM_ModHandler.UserMods = LMM_ModHandler.GetMods();
 
                 Dictionary<string, ModInfo> Mods = [];
-                foreach (var FilePath in Directory.EnumerateFiles(@".\LethalModManager\ModStorage", "*.zip"))
+                foreach (var FilePath in Directory.EnumerateFiles(Path.Combine(".", "LethalModManager", "ModStorage"), "*.zip"))
                 {
                     if (!ModInfo.TryParse(Path.GetFileNameWithoutExtension(FilePath), out ModInfo RetMod))
                         continue;

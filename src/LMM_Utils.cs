@@ -9,28 +9,31 @@ using UnityEngine;
 
 namespace LethalModManager
 {
-    internal class LMM_Utils
+    internal static class LMM_Utils
     {
         // Useful method-related functions
 
-        public static object InvokeMethod(object OBJECT, string METHOD, object[] PARAMETERS = null)
+        public static object InvokeMethod(this object OBJECT, string METHOD, params object[] PARAMETERS)
         {
             return OBJECT.GetType().GetMethod(METHOD, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
                 .Invoke(OBJECT, PARAMETERS);
         }
 
-        public static T GetField<T>(object OBJECT, string FIELD) // You can use nameof()
+        public static T GetField<T>(this object OBJECT, string FIELD) // You can use nameof()
         {
             return (T) OBJECT.GetType().GetField(FIELD, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
                 .GetValue(OBJECT);
         }
 
-        public static T SetField<T>(object OBJECT, string FIELD, T VALUE)
+        public static T SetField<T>(this object OBJECT, string FIELD, T VALUE)
         {
             OBJECT.GetType().GetField(FIELD, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
                 .SetValue(OBJECT, VALUE);
             return VALUE;
         }
+
+        public static IEnumerator HarmonyEnumerator(this IEnumerator Enumerator, Action everyLoop, Action<object> everyEnumeratorLoop)
+            => HarmonyEnumerator(Enumerator, YieldPrefix: everyEnumeratorLoop, YieldPostfix: everyLoop == null ? null : _ => everyLoop());
 
         public static IEnumerator HarmonyEnumerator(IEnumerator Enumerator, Action EnumeratorPrefix = null, Action EnumeratorPostfix = null, Action<object> YieldPrefix = null, Func<object, object> YieldAction = null, Action<object> YieldPostfix = null)
         {

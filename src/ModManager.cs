@@ -198,7 +198,7 @@ namespace LethalModManager
                     MLS.LogError(ex.Message);
                 }
             }
-            LMM_ModHandler.CreateProfile("Main Directory", SwapTo: false);
+            LMM_ModHandler.CreateProfile("Main Directory");
         }
 
         private void QuickLoad()
