@@ -264,6 +264,7 @@ public static class GameScenes
             network = host.AddComponent<GameNetworkManager>();
         }
         network.disableSteam = lan;
+        Debug.Log($"Starting the game in {(lan ? "LAN" : "Online")} mode");
     }
 
     static void BuildMainMenu()

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using LethalModManager;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// One game per test process: a temp game folder with the plugin installed, booted through the game program's
+/// boot routine, and driven through the canvas with the typed commands.
+/// </summary>
+public sealed class GameFixture
+{
+    public static readonly string Repo = FindRepo();
+    public readonly string Dir = Path.Combine(Path.GetTempPath(), "lmm-test-" + Guid.NewGuid().ToString("N")[..8]);
+    readonly StringBuilder log = new();
+
+    static string FindRepo()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "LethalModManager.sln"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+
+    /// <summary>A game folder with doorstop_config.ini, the plugin under BepInEx/plugins, and the given settings.</summary>
+    public static string MakeGameFolder(string dir, string pluginSettings = "")
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(dir, "doorstop_config.ini"), "[General]\nenabled=true\ntargetAssembly=BepInEx\\core\\BepInEx.Preloader.dll\n");
+        string plugins = Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins", "veldaro-LethalModManager")).FullName;
+        File.Copy(typeof(ModManager).Assembly.Location, Path.Combine(plugins, "LethalModManager.dll"), true);
+        File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "Veldaro.LethalModManager.cfg"), pluginSettings);
+        Environment.SetEnvironmentVariable("STEAM_LOBBY_DIR", Path.Combine(Path.GetDirectoryName(dir), "lobbies-" + Path.GetFileName(dir)));
+        return dir;
+    }
+
+    public GameFixture()
+    {
+        MakeGameFolder(Dir);
+        Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager", "TempProfiles", "old", "BepInEx"));
+        File.WriteAllText(Path.Combine(Dir, "BepInEx", "plugins", "stale.dll.lmm-delete"), "x");
+        Directory.CreateDirectory(Path.Combine(Dir, "DELETE", "12AB"));
+        Console.SetOut(TextWriter.Synchronized(new TeeWriter(Console.Out, log)));
+        GameBoot.Boot(Dir);
+        Until(() => GameScreen.Resolve("Canvas/LaunchSettingsPanels/OnlineButton")?.activeInHierarchy == true);
+        Run("click Canvas/LaunchSettingsPanels/OnlineButton");
+        Until(() => GameScreen.Resolve("Canvas/MainButtons/ModsButton") != null);
+    }
+
+    public string Log { get { lock (log) return log.ToString(); } }
+
+    public void Run(params string[] commands)
+    {
+        foreach (string command in commands) GameScreen.Execute(command);
+    }
+
+    public void Until(Func<bool> condition, int frames = 1500)
+    {
+        for (int i = 0; i < frames && !condition(); i++) Engine.RunFrame();
+        Assert.True(condition(), "condition not met in time");
+    }
+
+    public GameObject Find(string path) => GameScreen.Resolve(path);
+
+    sealed class TeeWriter(TextWriter inner, StringBuilder copy) : TextWriter
+    {
+        public override Encoding Encoding => inner.Encoding;
+        public override void Write(char value) { inner.Write(value); lock (copy) copy.Append(value); }
+        public override void Write(string value) { inner.Write(value); lock (copy) copy.Append(value); }
+        public override void WriteLine(string value) => Write(value + "\n");
+    }
+
+    /// <summary>Runs the game program in a game folder with the given typed commands and returns what it printed.</summary>
+    public static string RunGameProgram(string dir, IEnumerable<string> commands, int seconds = 60)
+    {
+        string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        var start = new ProcessStartInfo("dotnet", Path.Combine(Repo, "stubs", "Game", "bin", config, "net10.0", "Game.dll"))
+        {
+            WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        start.Environment["GAME_DIR"] = dir;
+        using var game = Process.Start(start);
+        var output = new StringBuilder();
+        game.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        game.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        game.BeginOutputReadLine();
+        game.BeginErrorReadLine();
+        foreach (string command in commands) game.StandardInput.WriteLine(command);
+        game.StandardInput.Close();
+        if (!game.WaitForExit(seconds * 1000)) game.Kill(true);
+        game.WaitForExit();
+        lock (output) return output.ToString();
+    }
+}
+
+[CollectionDefinition("Game")]
+public class GameCollection : ICollectionFixture<GameFixture> { }
