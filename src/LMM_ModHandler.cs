@@ -129,6 +129,10 @@ internal static class LMM_ModHandler
                 }
                 try
                 {
+                    if (IgnoreConfigs && Path.GetExtension(FilePath) == ".cfg")
+                    {
+                        continue;
+                    }
                     // A loaded DLL can refuse deletion. In that case it is renamed aside to
                     // ".lmm-delete" so the new file can still be written. If a ".lmm-delete" file
                     // already exists, the rename is not attempted.
@@ -140,12 +144,6 @@ internal static class LMM_ModHandler
                             if (!File.Exists(FilePath + ".lmm-delete"))
                                 File.Move(FilePath, FilePath + ".lmm-delete");
                         }
-                    }
-                    // This check runs after the existing file was removed, so with IgnoreConfigs
-                    // an existing .cfg at that path does not survive either.
-                    if (IgnoreConfigs && Path.GetExtension(FilePath) == ".cfg")
-                    {
-                        continue;
                     }
                     ZipEntry.ExtractToFile(FilePath, true); // Note:that ExtractToFile() overwrites the target file if it already exists.
                 } catch(Exception Ex)
@@ -211,7 +209,7 @@ internal static class LMM_ModHandler
         {
             string FullVersion = ModToDownload.Full_Version;
             string ModPath = Path.Combine((SaveToModCache ? ModManager.DIR_ModCache : ModManager.DIR_ModStorage).FullName, FullVersion + ".zip");
-            string? ProfileDirectory = Profile == null ? null : (Profile == "Main Directory" ? ModManager.DIR_LethalCompany.FullName : Path.Combine((SaveToTempProfile || Profile.StartsWith("TEMP: ") ? ModManager.DIR_TempProfiles : ModManager.DIR_Profiles).FullName, Profile));
+            string? ProfileDirectory = Profile == null ? null : (Profile == "Main Directory" ? ModManager.DIR_LethalCompany.FullName : Path.Combine((SaveToTempProfile || Profile.StartsWith("TEMP: ") ? ModManager.DIR_TempProfiles : ModManager.DIR_Profiles).FullName, Profile.StartsWith("TEMP: ") ? Profile[6..] : Profile));
             // A stored zip is reused without a network request.
             if (File.Exists(ModPath)) // If the file already exists.
             {
@@ -219,9 +217,13 @@ internal static class LMM_ModHandler
                 return;
             }
             using WebClient client = new();
-            DownloadedMods.Add(FullVersion);
+            DownloadedMods.Add(ModPath);
 
-            client.DownloadFile(ModToDownload.DownloadURL, ModPath);
+            // Progress events arrive on other threads, possibly late: only a running download is queued.
+            Task? Download = null;
+            client.DownloadProgressChanged += (_, Progress) => { if (Download?.IsCompleted == false) QueuedDownloads[FullVersion] = Progress; };
+            try { (Download = client.DownloadFileTaskAsync(ModToDownload.DownloadURL, ModPath)).Wait(); }
+            catch (Exception) { File.Delete(ModPath); throw; }
             DownloadModAction(ModToDownload, ModPath, ProfileDirectory, IgnoreConfigs);
         } catch(Exception Ex)
         {
@@ -261,13 +263,12 @@ internal static class LMM_ModHandler
             if (OtherVersion is null) { continue; }
             if (Dependencies.TryGetValue(Dependency.Full_Name, out var result))
             {
-                // When a mod is required twice, the higher required version wins.
+                // When a mod is required twice, the higher required version wins, with its own
+                // dependencies. A direct dependency has depth 0.
+                Dependencies[Dependency.Full_Name] = (Dependency.Version > result.Mod.Version ? Dependency : result.Mod, 0);
                 if (Dependency.Version <= result.Mod.Version) { continue; }
-                result.Mod.Version = Dependency.Version;
-                continue;
             }
-
-            Dependencies.Add(Dependency.Full_Name, (Dependency, 0));
+            else Dependencies.Add(Dependency.Full_Name, (Dependency, 0));
             Dictionary<string, (ModInfo Mod, int Depth)>? Deps = GetFilteredDependencies(OtherVersion);
 
             foreach (KeyValuePair<string, (ModInfo Mod, int Depth)> Result in Deps)
@@ -276,9 +277,7 @@ internal static class LMM_ModHandler
                 {
                     // When a mod is reachable along several paths, the shortest depth is kept. For
                     // example, depth 2 via one path and 0 directly keeps 0.
-                    Dependencies[Result.Key] = (Result.Value.Mod, Math.Min(PreExist.Depth, Result.Value.Depth + 1));
-                    if (Result.Value.Mod.Version <= PreExist.Mod.Version) { continue; }
-                    PreExist.Mod.Version = Result.Value.Mod.Version;
+                    Dependencies[Result.Key] = (Result.Value.Mod.Version > PreExist.Mod.Version ? Result.Value.Mod : PreExist.Mod, Math.Min(PreExist.Depth, Result.Value.Depth + 1));
                     continue;
                 }
                 Dependencies.Add(Result.Key, (Result.Value.Mod, Result.Value.Depth + 1));
@@ -321,7 +320,7 @@ internal static class LMM_ModHandler
                 {
                     var Mod = serializer.Deserialize<ModListing>(reader);
                     // A package that is already known is updated in place, so existing ModListing
-                    // references stay valid. Only versions not seen before are appended.
+                    // references stay valid. Versions not seen before are added, newest first.
                     if (ThunderstoreData.TryGetValue(Mod.Full_Name, out var ToDate))
                     {
                         ToDate.Updated = Mod.Updated;
@@ -347,6 +346,7 @@ internal static class LMM_ModHandler
                             ModVersion.Version = Version.Parse(ModVersion.Full_Version.Split('-').Last());
                             ToDate.Versions.Add(ModVersion);
                         }
+                        ToDate.Versions.Sort((x, y) => y.Version.CompareTo(x.Version));
                         ToDate.Downloads = TotalDownloads;
                         Mod = null;
                         continue;
@@ -381,6 +381,11 @@ internal static class LMM_ModHandler
         ModManager.MLS.LogError("Finished JSON parsing.");
         CorruptedTimes = 0;
         ModManager.MLS.LogFatal("Started applying stuff?");
+        foreach (ModListing Listing in ThunderstoreData.Values)
+        {
+            Listing.Dependents = Listing.OnceDependents = Listing.CurrentDependents = 0;
+            foreach (VersionListing ListingVersion in Listing.Versions) ListingVersion.Dependents = ListingVersion.OnceDependents = ListingVersion.CurrentDependents = 0;
+        }
         // Counts dependents per mod and per version. Index 0 of Versions is treated as the current
         // version for CurrentDependents. OnceDependents counts each depending package at most
         // once, however many of its versions list the dependency.
@@ -458,7 +463,7 @@ internal static class LMM_ModHandler
         _ = Task.Run(async () =>
         {
             using HttpClient WebGetThunderstoreData = new();
-            using var API = WebGetThunderstoreData.GetStreamAsync("https://thunderstore.io/c/lethal-company/api/v1/package/");
+            using var API = WebGetThunderstoreData.GetStreamAsync($"{ModManager.ThunderstoreURL.Value}/c/lethal-company/api/v1/package/");
             try
             {
                 ModManager.MLS.LogWarning("1/3: STARTED DOWNLOADING THUNDERSTORE API DATA TO FILE.");

@@ -31,7 +31,12 @@ namespace LethalModManager
         public void SetModInfo(string ModVersionString)
         {
             if (ModInfo != null) ModInfo.SetInfo(ModVersionString);
-            else ModInfo = ModInfo.Parse(ModVersionString);
+            else
+            {
+                // A copy, so the slot never changes the instance that ModInfo.Parse shares.
+                ModInfo Parsed = ModInfo.Parse(ModVersionString);
+                ModInfo = Parsed.WithVersion(Parsed.Version);
+            }
         }
 
         public IEnumerator ImageEnumerator;
@@ -366,7 +371,7 @@ namespace LethalModManager
                 }).ToString("N0")
                 : "-";
             Likes.text = ModListing?.Likes.ToString("N0") ?? "-";
-            Dependencies.text = ((ModManager.CountFlattenedDependencies.Value ? ModVersion?.Dependencies?.Count : ModVersion?.FilteredDependencies?.Count))?.ToString("N0") ?? "-";
+            Dependencies.text = ((ModManager.CountFlattenedDependencies.Value ? ModVersion?.FilteredDependencies?.Count : ModVersion?.Dependencies?.Count))?.ToString("N0") ?? "-";
 
             UpdateDataLayout();
 

@@ -74,7 +74,7 @@ namespace LethalModManager
             if(ModManager.JoiningLobbyId.HasValue || BepInEx.Utility.IsNullOrWhiteSpace(sync_code)) return true; // No join code? (tell host to build a pack)
             ModManager.MLS.LogFatal($"JOINING LOBBY WITH MOD SYNC {sync_code}");
             using WebClient client = new WebClient();
-            string url = $"https://thunderstore.io/api/experimental/legacyprofile/get/{Uri.EscapeDataString(sync_code)}";
+            string url = $"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/get/{Uri.EscapeDataString(sync_code)}";
             string join_data = client.DownloadString(url);
             ModManager.MLS.LogFatal(join_data);
             // The profile text carries a plain prefix line ahead of the base64 body, and it must

@@ -65,7 +65,7 @@ namespace LethalModManager
                     if (uTMM_ModSlot.ModInfo.Full_Name != Mod.Full_Name)
                         continue;
 
-                    uTMM_ModSlot.ModInfo = Mod;
+                    uTMM_ModSlot.SetModInfo(DepString);
                     uTMM_ModSlot.UpdateBorderByState();
                     uTMM_ModSlot.UpdateModSlot();
                     UpdateUI = true;
@@ -660,7 +660,7 @@ namespace LethalModManager
                         string V4Input = "#lethalmodmanager\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(Data)));
 
                         web.Headers.Add("Content-Type", "application/octet-stream");
-                        string ret = web.UploadString("https://thunderstore.io/api/experimental/legacyprofile/create/", V4Input);
+                        string ret = web.UploadString($"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/create/", V4Input);
                         var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(ret);
                         ModManager.MLS.LogWarning(ret);
                         if (!json.TryGetValue("key", out var key))

@@ -92,8 +92,8 @@ namespace LethalModManager
             difference <= TimeSpan.FromDays(30) ?
             difference.Days > 1 ? $"{difference.Days} days ago" : "yesterday" :
             difference <= TimeSpan.FromDays(365) ?
-            difference.Days > 30 ? $"{difference.Days / 30} months ago" : "a month ago" :
-            difference.Days > 365 ? $"{difference.Days / 365} years ago" : "a year ago";
+            difference.Days / 30 > 1 ? $"{difference.Days / 30} months ago" : "a month ago" :
+            difference.Days / 365 > 1 ? $"{difference.Days / 365} years ago" : "a year ago";
         }
 
         public static float FlexibleConformToContainer(float ContainerWidth, float MinimumWidth,  float PreferredWidth, float FlexibleWidth)

@@ -98,7 +98,7 @@ public class ModInfo
     {
         // Example: BepInEx, BepInExPack, 5.4.2100 gives
         // .../download/BepInEx/BepInExPack/5.4.2100/.
-        get => new Uri($"https://thunderstore.io/package/download/{Creator}/{Name}/{Version}/");
+        get => new Uri($"{ModManager.ThunderstoreURL.Value}/package/download/{Creator}/{Name}/{Version}/");
     }
 
     public ModListing GetMod()
@@ -122,12 +122,12 @@ public class ModInfo
             // ThunderstoreData.
             var Dependencies = Version.FilteredDependencies.Where(x => { return x.Key.Full_Name != "BepInEx-BepInExPack" && x.Key.Full_Name != "veldaro-LethalModManager"; });
             // The requested mod is fetched before its dependencies.
-            LMM_ModHandler.DownloadMod(this, Profile, SaveToTempProfile, IgnoreConfigs);
-            foreach (var Dep in Dependencies) LMM_ModHandler.DownloadMod(Dep.Key, Profile, SaveToTempProfile, IgnoreConfigs);
+            LMM_ModHandler.DownloadMod(this, Profile, SaveToTempProfile, IgnoreConfigs: IgnoreConfigs);
+            foreach (var Dep in Dependencies) LMM_ModHandler.DownloadMod(Dep.Key, Profile, SaveToTempProfile, IgnoreConfigs: IgnoreConfigs);
         }
         else
         {
-            LMM_ModHandler.DownloadMod(this, Profile, SaveToTempProfile, IgnoreConfigs);
+            LMM_ModHandler.DownloadMod(this, Profile, SaveToTempProfile, IgnoreConfigs: IgnoreConfigs);
         }
         ModManager.MLS.LogFatal("DONE DOWNLOADING.");
     }

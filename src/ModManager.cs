@@ -62,6 +62,7 @@ namespace LethalModManager
         public static ConfigEntry<bool> CountFlattenedDependencies = LMM_Config.Bind("Thunderstore Settings", "CountFlattenedDependencies", false, "If it should count flattened dependencies or just listed dependencies.");
         public static ConfigEntry<bool> SpecificModVersionDownloads = LMM_Config.Bind("Thunderstore Settings", "SpecificModVersionDownloads", false, "If it should only show the specific version's downloads.");
         public static ConfigEntry<bool> SpecificModVersionDependents = LMM_Config.Bind("Thunderstore Settings", "SpecificModVersionDependents", false, "If it should only count the dependents for the specific version.");
+        public static ConfigEntry<string> ThunderstoreURL = LMM_Config.Bind("Thunderstore Settings", "ThunderstoreURL", "https://thunderstore.io", "The site that the package list, mods and mod sync profiles are fetched from.");
         public static ConfigEntry<DependentVersionChecks> ModpackVersionCheck = LMM_Config.Bind("Thunderstore Settings", "ModpackVersionCheck", DependentVersionChecks.Once, "How it should calculate those dependents.");
 
 

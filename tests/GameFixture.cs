@@ -17,6 +17,8 @@ public sealed class GameFixture
     public static readonly string Repo = FindRepo();
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "lmm-test-" + Guid.NewGuid().ToString("N")[..8]);
     readonly StringBuilder log = new();
+    public readonly PackageServer Server;
+    public string ServerData => Path.Combine(Dir + "-server");
 
     static string FindRepo()
     {
@@ -40,9 +42,18 @@ public sealed class GameFixture
     public GameFixture()
     {
         MakeGameFolder(Dir);
+        Directory.CreateDirectory(ServerData);
+        int port = Catalogue.FreePort();
+        Catalogue.Write(ServerData, $"http://127.0.0.1:{port}");
+        Server = new PackageServer(ServerData, port);
+        Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager"));
+        File.WriteAllText(Path.Combine(Dir, "LethalModManager", "Settings.cfg"), $"[Thunderstore Settings]\nThunderstoreURL = {Server.Url}\n");
         Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager", "TempProfiles", "old", "BepInEx"));
         File.WriteAllText(Path.Combine(Dir, "BepInEx", "plugins", "stale.dll.lmm-delete"), "x");
         Directory.CreateDirectory(Path.Combine(Dir, "DELETE", "12AB"));
+        Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager", "ModStorage"));
+        foreach (string stored in new[] { "Tester-Mod12-1.0.0", "Tester-Mod12-1.2.0", "Tester-Mod12-1.1.0", "junk" })
+            File.WriteAllText(Path.Combine(Dir, "LethalModManager", "ModStorage", stored + ".zip"), "");
         Console.SetOut(TextWriter.Synchronized(new TeeWriter(Console.Out, log)));
         GameBoot.Boot(Dir);
         Until(() => GameScreen.Resolve("Canvas/LaunchSettingsPanels/OnlineButton")?.activeInHierarchy == true);
@@ -64,6 +75,31 @@ public sealed class GameFixture
     }
 
     public GameObject Find(string path) => GameScreen.Resolve(path);
+
+    public const string Canvas = "LMM_Canvas(Clone)";
+
+    /// <summary>The live mod slots of a list panel (Local, Thunderstore, Downloads, Host, LobbyMods).</summary>
+    internal List<LMM_ModSlot> Slots(string panel) =>
+        Find($"{Canvas}/Menu/ListPanel/{panel}").GetComponentsInChildren<LMM_ModSlot>(true).Where(s => s).ToList();
+
+    public List<string> Labels(string panel) => Slots(panel).Select(s => s.Label.text).ToList();
+
+    /// <summary>Opens the canvas on the Thunderstore panel once the catalogue is parsed and its first page drawn.</summary>
+    public void OpenCatalogue()
+    {
+        Run("click Canvas/MainButtons/ModsButton", $"click {Canvas}/Menu/TS_Show");
+        Until(() => LMM_ModHandler.TS_Search.Count > 0);
+        Run($"type {Canvas}/Menu/Actions/Thunderstore/Search ", $"click {Canvas}/Menu/Actions/Thunderstore/SearchButton", $"select {Canvas}/Menu/Actions/Thunderstore/CountDropdown 0");
+        Until(() => Slots("Thunderstore").Count > 0);
+    }
+
+    /// <summary>Searches the catalogue and returns the slot of the one match.</summary>
+    internal LMM_ModSlot SearchOne(string text)
+    {
+        OpenCatalogue();
+        Run($"type {Canvas}/Menu/Actions/Thunderstore/Search {text}", $"click {Canvas}/Menu/Actions/Thunderstore/SearchButton");
+        return Assert.Single(Slots("Thunderstore"));
+    }
 
     sealed class TeeWriter(TextWriter inner, StringBuilder copy) : TextWriter
     {

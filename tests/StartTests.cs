@@ -77,9 +77,9 @@ public class QuickLaunchTests
     const string SkipAll = "[Quick Launch]\nSkipSplash = true\nSkipBootAnim = true\nSkipUpdatePopup = true\nSkipLANPopup = true\nAutoLaunchMode = ";
 
     [Theory]
-    [InlineData("Online", false)]
-    [InlineData("LAN", true)]
-    public void QuickLaunchSkipsStraightIntoTheChosenMode(string mode, bool lan)
+    [InlineData("Online")]
+    [InlineData("LAN")]
+    public void QuickLaunchSkipsStraightIntoTheChosenMode(string mode)
     {
         string output = Launch(SkipAll + mode + "\n", "wait 40");
         Assert.Contains("Splash screen stopped", output);
