@@ -178,3 +178,24 @@ public class CatalogueTests(GameFixture game)
         Assert.Equal("2 years ago", LMM_Utils.HowLongAgo(DateTime.UtcNow.AddDays(-731)));
     }
 }
+
+public class CatalogueCacheTests
+{
+    [Theory]
+    [InlineData("false", 0)]
+    [InlineData("true", 1)]
+    public void AFreshPackageListFileIsUsedUnlessForcedToUpdate(string force, int fetches)
+    {
+        string dir = GameFixture.MakeGameFolder(Path.Combine(Path.GetTempPath(), "lmm-cache-" + Guid.NewGuid().ToString("N")[..8]));
+        string data = Directory.CreateDirectory(dir + "-server").FullName;
+        int port = Catalogue.FreePort();
+        Catalogue.Write(data, $"http://127.0.0.1:{port}");
+        using var server = new PackageServer(data, port);
+        Directory.CreateDirectory(Path.Combine(dir, "LethalModManager"));
+        File.Copy(Path.Combine(data, "packages.json"), Path.Combine(dir, "LethalModManager", "ThunderstoreAPI.json"));
+        File.WriteAllText(Path.Combine(dir, "LethalModManager", "Settings.cfg"), $"[API Settings]\nForceUpdateUponOpening = {force}\n[Thunderstore Settings]\nThunderstoreURL = {server.Url}\n");
+        string output = GameFixture.RunGameProgram(dir, new[] { "wait 30", "quit" });
+        Assert.Contains("Finished JSON parsing.", output);
+        Assert.Equal(fetches, server.PackageListRequests);
+    }
+}
