@@ -536,7 +536,7 @@ internal static class LMM_ModHandler
                     ModVersionListing.Dependencies = NewModVersion.Dependencies;
                     LocalMods.TryAdd(DirModInfo.Full_Name, ModListing);
                     NewModVersion.UserEnabled = true;
-                    NewModVersion.DirectoryPath = Directory.GetParent(PluginInfo.Value.Location).FullName;
+                    NewModVersion.DirectoryPath = PluginDirectory.FullName;
                     Mods.TryAdd(ModListing.Full_Name, NewModVersion);
                     continue;
                 }

@@ -178,22 +178,22 @@ namespace LethalModManager
                 bool Value = ModManifest.UserEnabled;
                 ModToggle.interactable = false;
 
-                // The manifest directory's parent is the mod folder. Its name is used to find
-                // matching subfolders under plugins, patchers and core beside it.
-                DirectoryInfo SelectedMod = Directory.GetParent(ModManifest.DirectoryPath);
-                if (Directory.Exists(Path.Combine(SelectedMod.Parent.FullName, "plugins", SelectedMod.Name)))
-                    foreach (string DLL in Directory.GetFiles(Path.Combine(SelectedMod.Parent.FullName, "plugins", SelectedMod.Name), Value ? "*" : "*.old", SearchOption.AllDirectories))
+                // The manifest directory is the mod folder under plugins. Its name is used to find
+                // the matching subfolders of BepInEx's plugins, patchers and core.
+                DirectoryInfo SelectedMod = new(ModManifest.DirectoryPath);
+                if (Directory.Exists(Path.Combine(SelectedMod.Parent.Parent.FullName, "plugins", SelectedMod.Name)))
+                    foreach (string DLL in Directory.GetFiles(Path.Combine(SelectedMod.Parent.Parent.FullName, "plugins", SelectedMod.Name), Value ? "*" : "*.old", SearchOption.AllDirectories))
                         try { File.Move(DLL, Value ? DLL + ".old" : DLL[..^4]); } catch (Exception ex) { ModManager.MLS.LogWarning(ex.Message); }
-                if (Directory.Exists(Path.Combine(SelectedMod.Parent.FullName, "patchers", SelectedMod.Name)))
-                    foreach (string DLL in Directory.GetFiles(Path.Combine(SelectedMod.Parent.FullName, "patchers", SelectedMod.Name), Value ? "*" : "*.old", SearchOption.AllDirectories))
+                if (Directory.Exists(Path.Combine(SelectedMod.Parent.Parent.FullName, "patchers", SelectedMod.Name)))
+                    foreach (string DLL in Directory.GetFiles(Path.Combine(SelectedMod.Parent.Parent.FullName, "patchers", SelectedMod.Name), Value ? "*" : "*.old", SearchOption.AllDirectories))
                         try { File.Move(DLL, Value ? DLL + ".old" : DLL[..^4]); } catch (Exception ex) { ModManager.MLS.LogWarning(ex.Message); }
-                if (Directory.Exists(Path.Combine(SelectedMod.Parent.FullName, "core", SelectedMod.Name)))
-                    foreach (string DLL in Directory.GetFiles(Path.Combine(SelectedMod.Parent.FullName, "core", SelectedMod.Name), Value ? "*" : "*.old", SearchOption.AllDirectories))
+                if (Directory.Exists(Path.Combine(SelectedMod.Parent.Parent.FullName, "core", SelectedMod.Name)))
+                    foreach (string DLL in Directory.GetFiles(Path.Combine(SelectedMod.Parent.Parent.FullName, "core", SelectedMod.Name), Value ? "*" : "*.old", SearchOption.AllDirectories))
                         try { File.Move(DLL, Value ? DLL + ".old" : DLL[..^4]); } catch (Exception ex) { ModManager.MLS.LogWarning(ex.Message); }
 
-                // The button text is set from the state before toggling, because UserEnabled is
-                // flipped only after this.
-                ModToggle.transform.Find<Text>(null).text = Value ? "Disable Mod" : "Enable Mod";
+                // The button text names what the next click does; UserEnabled is flipped only after
+                // this.
+                ModToggle.transform.Find<Text>(null).text = Value ? "Enable Mod" : "Disable Mod";
                 ModToggle.interactable = true;
 
                 ModManifest.UserEnabled = !Value;
@@ -207,10 +207,10 @@ namespace LethalModManager
                 ModToggle.interactable = false;
                 ModDelete.interactable = false;
 
-                DirectoryInfo SelectedMod = Directory.GetParent(ModManifest.DirectoryPath);
-                string PluginDirectory = Path.Combine(SelectedMod.Parent.FullName, "plugins", SelectedMod.Name);
-                string PatcherDirectory = Path.Combine(SelectedMod.Parent.FullName, "patchers", SelectedMod.Name);
-                string CoreDirectory = Path.Combine(SelectedMod.Parent.FullName, "core", SelectedMod.Name);
+                DirectoryInfo SelectedMod = new(ModManifest.DirectoryPath);
+                string PluginDirectory = Path.Combine(SelectedMod.Parent.Parent.FullName, "plugins", SelectedMod.Name);
+                string PatcherDirectory = Path.Combine(SelectedMod.Parent.Parent.FullName, "patchers", SelectedMod.Name);
+                string CoreDirectory = Path.Combine(SelectedMod.Parent.Parent.FullName, "core", SelectedMod.Name);
                 // If a folder cannot be deleted, its files are renamed to ".lmm-delete" and the
                 // folder is moved under GameRoot/DELETE with a random hex name, so the mod no
                 // longer loads from its old location.

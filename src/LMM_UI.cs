@@ -448,8 +448,7 @@ namespace LethalModManager
             }
             else if (cState != "MAIN")
             {
-                List<string> ProfilesDirectory = cState == "LMM" ? Profiles : Temps;
-                if (Select) ProfileSelectionDropdown.value = ProfileSelectionDropdown.options.FindIndex(x => !ProfilesDirectory.Contains(x.text));
+                if (Select) ProfileSelectionDropdown.value = ProfileSelectionDropdown.options.FindIndex(x => x.text == (cState == "TEMP" ? "TEMP: " : "") + ModManager.DIR_CurrentProfile.Name);
             }
         }
 

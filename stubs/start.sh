@@ -17,7 +17,10 @@ while true; do
   rm -f "$game_dir/steam-request.txt"
   status=0
   (cd "$game_dir" && dotnet "$repo/stubs/Game/bin/Debug/net10.0/Game.dll") || status=$?
-  [ "$status" -eq 137 ] && echo "[Game] The game process was killed."
+  if [ "$status" -eq 137 ]; then
+    echo "[Game] The game process was killed."
+    for _ in $(seq 20); do [ -f "$game_dir/steam-request.txt" ] && break; sleep 0.1; done
+  fi
   [ -f "$game_dir/steam-request.txt" ] || exit "$status"
   echo "[Steam] Starting the game again: $(cat "$game_dir/steam-request.txt")"
 done

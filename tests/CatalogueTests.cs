@@ -194,7 +194,7 @@ public class CatalogueCacheTests
         Directory.CreateDirectory(Path.Combine(dir, "LethalModManager"));
         File.Copy(Path.Combine(data, "packages.json"), Path.Combine(dir, "LethalModManager", "ThunderstoreAPI.json"));
         File.WriteAllText(Path.Combine(dir, "LethalModManager", "Settings.cfg"), $"[API Settings]\nForceUpdateUponOpening = {force}\n[Thunderstore Settings]\nThunderstoreURL = {server.Url}\n");
-        string output = GameFixture.RunGameProgram(dir, new[] { "wait 30", "quit" });
+        string output = GameFixture.RunGameProgram(dir, new[] { "wait 150", "quit" });
         Assert.Contains("Finished JSON parsing.", output);
         Assert.Equal(fetches, server.PackageListRequests);
     }

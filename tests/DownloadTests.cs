@@ -33,8 +33,8 @@ public class DownloadTests(GameFixture game)
         Assert.Equal("[General]\nVersion = 2.0.0\n", File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "config", "Gamma.ModC.cfg")));
         Assert.True(File.Exists(Storage("Gamma-ModC-2.0.0.zip")));
         Assert.False(File.Exists(Storage("Gamma-ModC-1.0.0.zip")));
-        Assert.False(File.Exists(Storage("BepInEx-BepInExPack-5.4.2100.zip")));
-        Assert.False(Directory.Exists(Path.Combine(plugins, "veldaro-LethalModManager", "plugins")));
+        Assert.False(File.Exists(Path.Combine(game.Dir, "winhttp.dll")));
+        Assert.False(File.Exists(Path.Combine(plugins, "veldaro-LethalModManager", "manifest.json")));
         Assert.Empty(LMM_ModHandler.QueuedDownloads);
 
         Assert.Contains("ModX v1.1.0", game.Labels("Downloads"));

@@ -27,6 +27,22 @@ public sealed class GameFixture
         return dir.FullName;
     }
 
+    public static string SamplePlugin => Path.Combine(Repo, "tests", "SamplePlugin", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "netstandard2.1", "SamplePlugin.dll");
+
+    /// <summary>Installs a mod folder into a profile's BepInEx: plugins/NAME with its manifest (".old" when disabled) and files, and patchers/core files.</summary>
+    public static void Install(string bepinex, string name, bool enabled = true, params string[] files)
+    {
+        string plugin = Directory.CreateDirectory(Path.Combine(bepinex, "plugins", name)).FullName;
+        File.WriteAllText(Path.Combine(plugin, enabled ? "manifest.json" : "manifest.json.old"), $"{{\"name\":\"{name.Split('-')[1]}\",\"version_number\":\"1.0.0\",\"description\":\"local\",\"dependencies\":[]}}");
+        foreach (string file in files)
+        {
+            string path = Path.Combine(bepinex, file.StartsWith("plugins/") || file.StartsWith("patchers/") || file.StartsWith("core/") ? file : Path.Combine("plugins", name, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (file.EndsWith("/")) continue;
+            if (file.EndsWith("Sample.dll")) File.Copy(SamplePlugin, path, true); else File.WriteAllText(path, "x");
+        }
+    }
+
     /// <summary>A game folder with doorstop_config.ini, the plugin under BepInEx/plugins, and the given settings.</summary>
     public static string MakeGameFolder(string dir, string pluginSettings = "")
     {
@@ -51,6 +67,12 @@ public sealed class GameFixture
         Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager", "TempProfiles", "old", "BepInEx"));
         File.WriteAllText(Path.Combine(Dir, "BepInEx", "plugins", "stale.dll.lmm-delete"), "x");
         Directory.CreateDirectory(Path.Combine(Dir, "DELETE", "12AB"));
+        string bepinex = Path.Combine(Dir, "BepInEx");
+        Install(bepinex, "Tester-Mod13", true, "Sample.dll", "patchers/Tester-Mod13/Patch.dll", "core/Tester-Mod13/Core.dll");
+        Install(bepinex, "Tester-Off", false);
+        Install(bepinex, "Tester-Half", true, "patchers/Tester-Half/Half.dll.old");
+        Install(bepinex, "Tester-Mod11", true, "Mod11.dll", "patchers/Tester-Mod11/Patch.dll", "core/Tester-Mod11/Core.dll");
+        Install(Path.Combine(Dir, "LethalModManager", "Profiles", "Saved1", "BepInEx"), "Tester-Mod14", true, "patchers/", "core/");
         Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager", "ModStorage"));
         foreach (string stored in new[] { "Tester-Mod12-1.0.0", "Tester-Mod12-1.2.0", "Tester-Mod12-1.1.0", "junk" })
             File.WriteAllText(Path.Combine(Dir, "LethalModManager", "ModStorage", stored + ".zip"), "");
