@@ -51,13 +51,13 @@ public sealed class GameFixture
         string plugins = Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins", "veldaro-LethalModManager")).FullName;
         File.Copy(typeof(ModManager).Assembly.Location, Path.Combine(plugins, "LethalModManager.dll"), true);
         File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "Veldaro.LethalModManager.cfg"), pluginSettings);
-        Environment.SetEnvironmentVariable("STEAM_LOBBY_DIR", Path.Combine(Path.GetDirectoryName(dir), "lobbies-" + Path.GetFileName(dir)));
         return dir;
     }
 
     public GameFixture()
     {
         MakeGameFolder(Dir);
+        Environment.SetEnvironmentVariable("STEAM_LOBBY_DIR", Dir + "-lobbies");
         Directory.CreateDirectory(ServerData);
         int port = Catalogue.FreePort();
         Catalogue.Write(ServerData, $"http://127.0.0.1:{port}");
@@ -140,6 +140,7 @@ public sealed class GameFixture
             WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         start.Environment["GAME_DIR"] = dir;
+        start.Environment["STEAM_LOBBY_DIR"] = dir + "-lobbies";
         using var game = Process.Start(start);
         var output = new StringBuilder();
         game.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
