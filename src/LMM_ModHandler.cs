@@ -601,9 +601,8 @@ internal static class LMM_ModHandler
             string[] Lines = File.ReadAllLines(Config);
             List<string> SkimmedLines = [];
             string FinalCompiledConfig = "";
-            // The loop stops one line early so that Lines[i + 1] is always valid. This means the
-            // last line of each file is never copied.
-            for (int i = 0; i < Lines.Length - 1; i++)
+            // Every line is read; the look-ahead below stops at the end of the file.
+            for (int i = 0; i < Lines.Length; i++)
             {
                 string CurrentLine = Lines[i];
                 if (CurrentLine == "") { continue; }
@@ -623,12 +622,11 @@ internal static class LMM_ModHandler
                     if (CurrentLine.StartsWith("# Network type: HostOnly") || CurrentLine.StartsWith("# Network type: ClientOnly")) { continue; }
                     if (CurrentLine.StartsWith("# Setting type:")) { continue; }
                     if (CurrentLine.StartsWith("# Acceptable values:")) { continue; }
-                    // A description comment may be followed by one more comment line before its
-                    // setting. The comment is dropped when it already ends with the setting's
-                    // value.
-                    int SkimSlide = (Lines[i + 1].StartsWith("#") ? 2 : 1);
-                    string[] SetToPropose = Lines[i + SkimSlide].Split("=", 2);
-                    if (SetToPropose.Length == 2 && CurrentLine.Trim().EndsWith(SetToPropose[1].Trim()))
+                    // A default value comment may be followed by one more comment line before its
+                    // setting. A setting equal to its default is dropped with its comments.
+                    int SkimSlide = (i + 1 < Lines.Length && Lines[i + 1].StartsWith("#") ? 2 : 1);
+                    string[] SetToPropose = i + SkimSlide < Lines.Length ? Lines[i + SkimSlide].Split("=", 2) : [];
+                    if (SetToPropose.Length == 2 && CurrentLine.StartsWith("# Default value:") && CurrentLine["# Default value:".Length..].Trim() == SetToPropose[1].Trim())
                     {
                         i += SkimSlide;
                         continue;
@@ -637,10 +635,10 @@ internal static class LMM_ModHandler
                 }
                 SkimmedLines.Add(CurrentLine);
             }
-            for (int i = 0; i < SkimmedLines.Count - 1; i++)
+            for (int i = 0; i < SkimmedLines.Count; i++)
             {
                 string CurrentLine = SkimmedLines[i];
-                string NextLine = SkimmedLines[i + 1];
+                string NextLine = i + 1 < SkimmedLines.Count ? SkimmedLines[i + 1] : "";
                 // A section header followed directly by another header has no settings, so it is
                 // left out.
                 if (CurrentLine.StartsWith("[") && CurrentLine.EndsWith("]") && NextLine.StartsWith("[") && NextLine.EndsWith("]" )) { continue; }

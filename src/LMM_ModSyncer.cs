@@ -69,9 +69,9 @@ namespace LethalModManager
         {
             ModManager.MLS.LogFatal($"JOINING LOBBY");
             string sync_code = lobby.GetData("LMM_Sync");
-            // A lobby already being joined through the saved id, or one with no sync code, goes
+            // The lobby being joined through the saved id, or one with no sync code, goes
             // through the game's normal joinable check.
-            if(ModManager.JoiningLobbyId.HasValue || BepInEx.Utility.IsNullOrWhiteSpace(sync_code)) return true; // No join code? (tell host to build a pack)
+            if(ModManager.JoiningLobbyId == lobby.Id.Value || BepInEx.Utility.IsNullOrWhiteSpace(sync_code)) return true; // No join code? (tell host to build a pack)
             ModManager.MLS.LogFatal($"JOINING LOBBY WITH MOD SYNC {sync_code}");
             using WebClient client = new WebClient();
             string url = $"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/get/{Uri.EscapeDataString(sync_code)}";
@@ -122,7 +122,8 @@ namespace LethalModManager
             ModManager.MLS.LogFatal(instd);
 
             // Old slots are cleared before listing this lobby's mods; their coroutines are stopped
-            // first so none keeps running on a destroyed object.
+            // first so none keeps running on a destroyed object. Destroy waits for the end of the
+            // frame, so the lobby's mods are added as new slots.
             for(int i = 0; i < LMM_UI.LP_LobbyMods.childCount; i++)
             {
                 LMM_ModSlot m = LMM_UI.LP_LobbyMods.GetChild(i).GetComponent<LMM_ModSlot>();
@@ -131,7 +132,7 @@ namespace LethalModManager
             }
 
             foreach(KeyValuePair<string, int> mod_data in lmm_mods)
-                LMM_UI.Instance.AddModToUI(mod_data.Key, LMM_UI.LP_LobbyMods, null, (mod_data.Value == 1) ? ModSlotState.Preferred : ((mod_data.Value == 0) ? ModSlotState.Optional : ModSlotState.Forced), false);
+                LMM_UI.Instance.AddModToUI(mod_data.Key, LMM_UI.LP_LobbyMods, null, (mod_data.Value == 1) ? ModSlotState.Preferred : ((mod_data.Value == 0) ? ModSlotState.Optional : ModSlotState.Forced), true);
             LMM_UI.LoadMenu("LobbyMods");
             Debug.Log($"LMM: Lobby join denied! Attempted to join with invalid profile.{lobby.GetData("vers")} lobby id: {lobby.Id}");
             UnityEngine.Object.FindObjectOfType<MenuManager>()?.SetLoadingScreen(false, RoomEnter.Limited, "[LMM]: Your mods aren't the same as the hosts. (Please download the proper ones before joining.)"); // LethalConfig could break this

@@ -644,9 +644,6 @@ namespace LethalModManager
                             // same Full_Version.
                             ModList.Add(ModSlot.ModInfo.Full_Version, ModSlot.State == ModSlotState.Optional ? 0 : ModSlot.State == ModSlotState.Preferred ? 1 : -1);
                         }
-                        // The canvas is hidden before the blocking upload call.
-                        LMM_Canvas.gameObject.SetActive(false);
-
                         Dictionary<string, object> Data = new Dictionary<string, object>
                         {
                             { "Mods", ModList },
@@ -670,8 +667,9 @@ namespace LethalModManager
                             return;
                         }
 
-                        // The key and mod count are stored before ConfirmHostButton so the hosting
-                        // flow can read them.
+                        // The canvas is hidden once a key came back. The key and mod count are
+                        // stored before ConfirmHostButton so the hosting flow can read them.
+                        LMM_Canvas.gameObject.SetActive(false);
                         ModManager.ModSyncKey = key.ToString();
                         ModManager.ModSyncCount = ModList.Count;
                         ModManager.MLS.LogWarning(ModManager.ModSyncKey);

@@ -26,12 +26,14 @@ public static class GameBoot
 /// <summary>The screen as text, and the typed commands that drive it.</summary>
 public static class GameScreen
 {
+    /// <summary>An object by id or by path; a path starts at a root object's name or at an id.</summary>
     public static GameObject Resolve(string target)
     {
-        if (int.TryParse(target, out int id))
-            return Engine.RootsNow().SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject).FirstOrDefault(g => g.GetInstanceID() == id);
         string[] parts = target.Split(new[] { '/' }, 2);
-        foreach (var root in Engine.RootsNow().Where(r => r.name == parts[0]).OrderBy(r => !r.activeInHierarchy))
+        var roots = int.TryParse(parts[0], out int id)
+            ? Engine.RootsNow().SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject).Where(g => g.GetInstanceID() == id)
+            : Engine.RootsNow().Where(r => r.name == parts[0]);
+        foreach (var root in roots.OrderBy(r => !r.activeInHierarchy))
         {
             Transform found = parts.Length == 1 ? root.transform : root.transform.Find(parts[1]);
             if (found) return found.gameObject;
