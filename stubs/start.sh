@@ -6,8 +6,9 @@
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/.." && pwd)
 game_dir=$(mkdir -p "${1:-${GAME_DIR:-$repo/game}}" && cd "${1:-${GAME_DIR:-$repo/game}}" && pwd)
-dotnet build "$repo/stubs/Game/Game.csproj" -v q -nologo >&2
-dotnet build "$repo/src/LethalModManager.csproj" -v q -nologo >&2
+# One build at a time, as several games may be started at once.
+flock "$repo/stubs/.build.lock" dotnet build "$repo/stubs/Game/Game.csproj" -v q -nologo >&2
+flock "$repo/stubs/.build.lock" dotnet build "$repo/src/LethalModManager.csproj" -v q -nologo >&2
 plugin_dir="$game_dir/BepInEx/plugins/veldaro-LethalModManager"
 mkdir -p "$plugin_dir"
 cp "$repo/src/bin/Debug/netstandard2.1/LethalModManager.dll" "$plugin_dir/"

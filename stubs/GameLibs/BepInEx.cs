@@ -33,7 +33,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class MetadataHelper
@@ -83,9 +82,7 @@ namespace BepInEx.Logging
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger
@@ -226,7 +223,7 @@ namespace BepInEx.Bootstrap
                     Console.WriteLine($"[Info: BepInEx] Loading [{metadata.Name} {metadata.Version}]");
                     var host = new GameObject(metadata.Name);
                     UnityEngine.Object.DontDestroyOnLoad(host);
-                    info.Instance = (BaseUnityPlugin)host.AddComponent(type);
+                    host.AddComponent(type);
                 }
             }
             Console.WriteLine("[Message: BepInEx] Chainloader startup complete");

@@ -106,7 +106,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !IsAsset && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => new Scene(SceneName);
 
         public void SetActive(bool value)
         {
@@ -223,19 +222,16 @@ namespace UnityEngine
         public void StopAllCoroutines() => Engine.StopCoroutines(c => c.Owner == this);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> Children = new();
         Transform parentTransform;
         public Vector3 localScale = Vector3.one;
-        public Vector3 localPosition;
         public Vector3 eulerAngles;
 
         public Transform parent { get => parentTransform; set => SetParent(value); }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-        public int GetSiblingIndex() => parentTransform?.Children.IndexOf(this) ?? 0;
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -259,13 +255,6 @@ namespace UnityEngine
             parentTransform.Children.Insert(0, this);
         }
 
-        public void SetAsLastSibling()
-        {
-            if (parentTransform == null) return;
-            parentTransform.Children.Remove(this);
-            parentTransform.Children.Add(this);
-        }
-
         /// <summary>Finds a child, active or not, by name or by a path of names.</summary>
         public Transform Find(string path)
         {
@@ -281,7 +270,7 @@ namespace UnityEngine
         internal override void CopyFieldsFrom(Component from, Dictionary<Object, Object> map)
         {
             var t = (Transform)from;
-            localScale = t.localScale; localPosition = t.localPosition; eulerAngles = t.eulerAngles;
+            localScale = t.localScale; eulerAngles = t.eulerAngles;
         }
     }
 
@@ -384,7 +373,6 @@ namespace UnityEngine
         static string pendingScene;
 
         public static int FrameCount { get; private set; }
-        public static int ThreadId { get; private set; } = Thread.CurrentThread.ManagedThreadId;
         /// <summary>Milliseconds a frame lasts at least, so that the stand-in runs at a steady pace.</summary>
         public static int FrameMilliseconds = 10;
 
@@ -465,7 +453,6 @@ namespace UnityEngine
         public static void RunFrame()
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
-            ThreadId = Thread.CurrentThread.ManagedThreadId;
             if (pendingScene != null) LoadPendingScene();
             var behaviours = AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<MonoBehaviour>()).Where(b => b.awoken && b.enabled).ToList();
             foreach (var b in behaviours.Where(b => !b.started).ToList())
@@ -578,7 +565,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -588,7 +574,6 @@ namespace UnityEngine
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Color

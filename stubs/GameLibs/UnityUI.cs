@@ -127,7 +127,7 @@ namespace UnityEngine.UI
     public class ContentSizeFitter : Behaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
     }
 
     public class VerticalLayoutGroup : Behaviour
@@ -176,7 +176,6 @@ namespace UnityEngine.Networking
         public string url;
         public DownloadHandler downloadHandler;
         public Result result { get; private set; } = Result.InProgress;
-        public long responseCode { get; private set; }
 
         /// <summary>Reads a file:// URL from disk and anything else over HTTP; an unreachable source is a ConnectionError.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest() => new() { Work = Task.Run(async () =>
@@ -191,7 +190,6 @@ namespace UnityEngine.Networking
                     return;
                 }
                 using var response = await Client.GetAsync(uri);
-                responseCode = (long)response.StatusCode;
                 downloadHandler.data = await response.Content.ReadAsByteArrayAsync();
                 result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
             }
