@@ -52,6 +52,14 @@ public static class Catalogue
         return port;
     }
 
+    /// <summary>A package server on a free port over a new data folder holding the catalogue.</summary>
+    public static PackageServer Serve(string dataDir)
+    {
+        int port = FreePort();
+        Write(Directory.CreateDirectory(dataDir).FullName, $"http://127.0.0.1:{port}");
+        return new PackageServer(dataDir, port);
+    }
+
     /// <summary>packages.json, one zip per version (manifest, icon, plugin, config) and the icons.</summary>
     public static void Write(string dataDir, string url, List<Package> packages = null)
     {

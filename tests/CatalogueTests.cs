@@ -186,14 +186,10 @@ public class CatalogueCacheTests
     [InlineData("true", 1)]
     public void AFreshPackageListFileIsUsedUnlessForcedToUpdate(string force, int fetches)
     {
-        string dir = GameFixture.MakeGameFolder(Path.Combine(Path.GetTempPath(), "lmm-cache-" + Guid.NewGuid().ToString("N")[..8]));
-        string data = Directory.CreateDirectory(dir + "-server").FullName;
-        int port = Catalogue.FreePort();
-        Catalogue.Write(data, $"http://127.0.0.1:{port}");
-        using var server = new PackageServer(data, port);
-        Directory.CreateDirectory(Path.Combine(dir, "LethalModManager"));
-        File.Copy(Path.Combine(data, "packages.json"), Path.Combine(dir, "LethalModManager", "ThunderstoreAPI.json"));
-        File.WriteAllText(Path.Combine(dir, "LethalModManager", "Settings.cfg"), $"[API Settings]\nForceUpdateUponOpening = {force}\n[Thunderstore Settings]\nThunderstoreURL = {server.Url}\n");
+        string dir = GameFixture.TempDir("lmm-cache-");
+        using var server = Catalogue.Serve(dir + "-server");
+        GameFixture.MakeGameFolder(dir, "", $"[API Settings]\nForceUpdateUponOpening = {force}\n[Thunderstore Settings]\nThunderstoreURL = {server.Url}\n");
+        File.Copy(Path.Combine(dir + "-server", "packages.json"), Path.Combine(dir, "LethalModManager", "ThunderstoreAPI.json"));
         string output = GameFixture.RunGameProgram(dir, new[] { "wait 150", "quit" });
         Assert.Contains("Finished JSON parsing.", output);
         Assert.Equal(fetches, server.PackageListRequests);

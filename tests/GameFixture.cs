@@ -15,7 +15,7 @@ using Xunit;
 public sealed class GameFixture
 {
     public static readonly string Repo = FindRepo();
-    public readonly string Dir = Path.Combine(Path.GetTempPath(), "lmm-test-" + Guid.NewGuid().ToString("N")[..8]);
+    public readonly string Dir = TempDir("lmm-test-");
     readonly StringBuilder log = new();
     public readonly PackageServer Server;
     public string ServerData => Path.Combine(Dir + "-server");
@@ -43,9 +43,13 @@ public sealed class GameFixture
         }
     }
 
-    /// <summary>A game folder with doorstop_config.ini, the plugin under BepInEx/plugins, and the given settings.</summary>
-    public static string MakeGameFolder(string dir, string pluginSettings = "")
+    public static string TempDir(string prefix) => Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N")[..8]);
+
+    /// <summary>A game folder with doorstop_config.ini, the plugin under BepInEx/plugins, and the plugin's and LethalModManager's settings.</summary>
+    public static string MakeGameFolder(string dir, string pluginSettings = "", string lmmSettings = "")
     {
+        Directory.CreateDirectory(Path.Combine(dir, "LethalModManager"));
+        File.WriteAllText(Path.Combine(dir, "LethalModManager", "Settings.cfg"), lmmSettings);
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(dir, "doorstop_config.ini"), "[General]\nenabled=true\ntargetAssembly=BepInEx\\core\\BepInEx.Preloader.dll\n");
         string plugins = Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins", "veldaro-LethalModManager")).FullName;
@@ -56,14 +60,9 @@ public sealed class GameFixture
 
     public GameFixture()
     {
-        MakeGameFolder(Dir);
+        Server = Catalogue.Serve(ServerData);
+        MakeGameFolder(Dir, "", $"[Thunderstore Settings]\nThunderstoreURL = {Server.Url}\n");
         Environment.SetEnvironmentVariable("STEAM_LOBBY_DIR", Dir + "-lobbies");
-        Directory.CreateDirectory(ServerData);
-        int port = Catalogue.FreePort();
-        Catalogue.Write(ServerData, $"http://127.0.0.1:{port}");
-        Server = new PackageServer(ServerData, port);
-        Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager"));
-        File.WriteAllText(Path.Combine(Dir, "LethalModManager", "Settings.cfg"), $"[Thunderstore Settings]\nThunderstoreURL = {Server.Url}\n");
         Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager", "TempProfiles", "old", "BepInEx"));
         File.WriteAllText(Path.Combine(Dir, "BepInEx", "plugins", "stale.dll.lmm-delete"), "x");
         Directory.CreateDirectory(Path.Combine(Dir, "DELETE", "12AB"));

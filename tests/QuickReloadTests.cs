@@ -5,19 +5,16 @@ using Xunit;
 public class QuickReloadTests
 {
     const string Local = GameFixture.Canvas + "/Menu/Actions/Local";
+    public const string QuickLaunch = "[Quick Launch]\nSkipSplash = true\nSkipBootAnim = true\nSkipUpdatePopup = true\nAutoLaunchMode = Online\n";
 
     /// <summary>A game folder that quick-launches online, with the package server's catalogue and the sample plugin in Tester-Mod13.</summary>
     static (string Dir, PackageServer Server) Prepare()
     {
-        string dir = GameFixture.MakeGameFolder(Path.Combine(Path.GetTempPath(), "lmm-reload-" + Guid.NewGuid().ToString("N")[..8]),
-            "[Quick Launch]\nSkipSplash = true\nSkipBootAnim = true\nSkipUpdatePopup = true\nAutoLaunchMode = Online\n");
-        string data = Directory.CreateDirectory(dir + "-server").FullName;
-        int port = Catalogue.FreePort();
-        Catalogue.Write(data, $"http://127.0.0.1:{port}");
-        Directory.CreateDirectory(Path.Combine(dir, "LethalModManager"));
-        File.WriteAllText(Path.Combine(dir, "LethalModManager", "Settings.cfg"), $"[Thunderstore Settings]\nThunderstoreURL = http://127.0.0.1:{port}\n");
+        string dir = GameFixture.TempDir("lmm-reload-");
+        var server = Catalogue.Serve(dir + "-server");
+        GameFixture.MakeGameFolder(dir, QuickLaunch, $"[Thunderstore Settings]\nThunderstoreURL = {server.Url}\n");
         GameFixture.Install(Path.Combine(dir, "BepInEx"), "Tester-Mod13", true, "Sample.dll");
-        return (dir, new PackageServer(data, port));
+        return (dir, server);
     }
 
     /// <summary>Opens Tester-Mod13's slot in the run that starts at from, checks its version's state, toggles it and reloads into the Main Directory.</summary>

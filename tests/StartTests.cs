@@ -70,7 +70,7 @@ public class QuickLaunchTests
 {
     static string Launch(string settings, params string[] commands)
     {
-        string dir = GameFixture.MakeGameFolder(Path.Combine(Path.GetTempPath(), "lmm-launch-" + System.Guid.NewGuid().ToString("N")[..8]), settings);
+        string dir = GameFixture.MakeGameFolder(GameFixture.TempDir("lmm-launch-"), settings);
         return GameFixture.RunGameProgram(dir, commands.Append("wait 20").Append("show").Append("quit"));
     }
 

@@ -178,10 +178,7 @@ public class SyncTests(GameFixture game)
     [Fact]
     public void InstallAndLaunchFillsATempProfileAndJoinsTheLobbyAfterTheRestart()
     {
-        string dir = GameFixture.MakeGameFolder(Path.Combine(Path.GetTempPath(), "lmm-join-" + Guid.NewGuid().ToString("N")[..8]),
-            "[Quick Launch]\nSkipSplash = true\nSkipBootAnim = true\nSkipUpdatePopup = true\nAutoLaunchMode = Online\n");
-        Directory.CreateDirectory(Path.Combine(dir, "LethalModManager"));
-        File.WriteAllText(Path.Combine(dir, "LethalModManager", "Settings.cfg"), $"[Thunderstore Settings]\nThunderstoreURL = {game.Server.Url}\n");
+        string dir = GameFixture.MakeGameFolder(GameFixture.TempDir("lmm-join-"), QuickReloadTests.QuickLaunch, $"[Thunderstore Settings]\nThunderstoreURL = {game.Server.Url}\n");
         string name = "J-" + Path.GetFileName(dir);
         Lobby lobby = SyncLobby(name, new() { ["Tester-Mod09-1.0.0"] = -1, ["Tester-Mod08-1.0.0"] = 1, ["Tester-Mod07-1.0.0"] = 0 },
             "LMM$config/Tester.Mod09.cfg\n[General]\nVersion = host\nLMM$../../outside.cfg\nbad = 1\n");
