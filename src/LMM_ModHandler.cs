@@ -219,11 +219,18 @@ internal static class LMM_ModHandler
             using WebClient client = new();
             DownloadedMods.Add(ModPath);
 
-            // Progress events arrive on other threads, possibly late: only a running download is queued.
-            Task? Download = null;
-            client.DownloadProgressChanged += (_, Progress) => { if (Download?.IsCompleted == false) QueuedDownloads[FullVersion] = Progress; };
-            try { (Download = client.DownloadFileTaskAsync(ModToDownload.DownloadURL, ModPath)).Wait(); }
-            catch (Exception) { File.Delete(ModPath); throw; }
+            // Progress events arrive on other threads, possibly late: none is queued once the
+            // download has ended, and a failed one leaves no entry behind.
+            bool Ended = false;
+            client.DownloadProgressChanged += (_, Progress) => { lock (QueuedDownloads) if (!Ended) QueuedDownloads[FullVersion] = Progress; };
+            try { client.DownloadFileTaskAsync(ModToDownload.DownloadURL, ModPath).Wait(); }
+            catch (Exception)
+            {
+                lock (QueuedDownloads) { Ended = true; QueuedDownloads.Remove(FullVersion); }
+                File.Delete(ModPath);
+                throw;
+            }
+            lock (QueuedDownloads) Ended = true;
             DownloadModAction(ModToDownload, ModPath, ProfileDirectory, IgnoreConfigs);
         } catch(Exception Ex)
         {

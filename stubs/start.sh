@@ -20,7 +20,7 @@ while true; do
   (cd "$game_dir" && dotnet "$repo/stubs/Game/bin/Debug/net10.0/Game.dll") || status=$?
   if [ "$status" -eq 137 ]; then
     echo "[Game] The game process was killed."
-    for _ in $(seq 20); do [ -f "$game_dir/steam-request.txt" ] && break; sleep 0.1; done
+    for _ in $(seq 100); do [ -f "$game_dir/steam-request.txt" ] && break; sleep 0.1; done
   fi
   [ -f "$game_dir/steam-request.txt" ] || exit "$status"
   echo "[Steam] Starting the game again: $(cat "$game_dir/steam-request.txt")"
