@@ -103,7 +103,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !IsAsset && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
