@@ -31,7 +31,7 @@ public static class GameScreen
     {
         string[] parts = target.Split(new[] { '/' }, 2);
         var roots = int.TryParse(parts[0], out int id)
-            ? Engine.RootsNow().SelectMany(r => r.GetComponentsInChildren<Transform>(true)).Select(t => t.gameObject).Where(g => g.GetInstanceID() == id)
+            ? Engine.AllObjects().Where(g => g.GetInstanceID() == id)
             : Engine.RootsNow().Where(r => r.name == parts[0]);
         foreach (var root in roots.OrderBy(r => !r.activeInHierarchy))
         {

@@ -111,8 +111,7 @@ namespace UnityEngine
             if (active == value) return;
             bool was = activeInHierarchy;
             active = value;
-            if (!was && activeInHierarchy) Engine.AwakeTree(this);
-            else if (was && !activeInHierarchy) Engine.DisableTree(this);
+            Engine.ActivationChanged(this, was);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -242,9 +241,7 @@ namespace UnityEngine
             if (newParent != null) newParent.Children.Add(this);
             else if (!gameObject.IsAsset) lock (Engine.Roots) Engine.Roots.Add(gameObject);
             if (newParent != null) gameObject.SceneName = newParent.gameObject.SceneName;
-            if (Engine.DeferAwake > 0) return;
-            if (!was && gameObject.activeInHierarchy) Engine.AwakeTree(gameObject);
-            else if (was && !gameObject.activeInHierarchy) Engine.DisableTree(gameObject);
+            if (Engine.DeferAwake == 0) Engine.ActivationChanged(gameObject, was);
         }
 
         public void SetAsFirstSibling()
@@ -408,6 +405,13 @@ namespace UnityEngine
         {
             if (!b.awoken) { b.awoken = true; Call(b, "Awake"); }
             if (b.enabled && b && b.gameObject.activeInHierarchy) Call(b, "OnEnable");
+        }
+
+        /// <summary>Wakes or disables a hierarchy whose activity changed from was.</summary>
+        internal static void ActivationChanged(GameObject root, bool was)
+        {
+            if (!was && root.activeInHierarchy) AwakeTree(root);
+            else if (was && !root.activeInHierarchy) DisableTree(root);
         }
 
         internal static void AwakeTree(GameObject root)
