@@ -68,9 +68,16 @@ public sealed class PackageServer : IDisposable
         else
             body = Read(Uri.UnescapeDataString(path.TrimStart('/')));
         Console.WriteLine($"[PackageServer] {context.Request.HttpMethod} {path} {(body == null ? 404 : 200)}");
-        context.Response.StatusCode = body == null ? 404 : 200;
-        if (body != null) context.Response.OutputStream.Write(body);
-        context.Response.Close();
+        try
+        {
+            context.Response.StatusCode = body == null ? 404 : 200;
+            if (body != null) context.Response.OutputStream.Write(body);
+            context.Response.Close();
+        }
+        catch (Exception e) when (e is HttpListenerException || e is IOException || e is ObjectDisposedException)
+        {
+            // The client hung up (a logo request that was dropped, a game that was ended): nothing is left to answer.
+        }
     }
 
     byte[] Read(string file)
