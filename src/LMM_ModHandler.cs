@@ -576,7 +576,7 @@ internal static class LMM_ModHandler
             DirectoryInfo IsolatedPatchDirectory = new(IsolatedPatch);
             ModInfo DirModInfo = ModInfo.Parse(IsolatedPatchDirectory.Name);
             if (!Mods.TryGetValue(DirModInfo.Full_Name, out ModManifestV1 ModVersion)) { continue; }
-            ModVersion.UserEnabled = Enabled;
+            ModVersion.UserEnabled &= Enabled;
         }
         // This portion handles cores.
         foreach (string IsolatedCore in Directory.GetDirectories(Path.Combine(AltPluginsFolder.Parent.FullName, "core")))
@@ -585,7 +585,7 @@ internal static class LMM_ModHandler
             DirectoryInfo IsolatedCoreDirectory = new(IsolatedCore);
             ModInfo DirModInfo = ModInfo.Parse(IsolatedCoreDirectory.Name);
             if (!Mods.TryGetValue(DirModInfo.Full_Name, out ModManifestV1 ModVersion)) { continue; }
-            ModVersion.UserEnabled = Enabled;
+            ModVersion.UserEnabled &= Enabled;
         }
         return Mods;
     }

@@ -69,7 +69,8 @@ public sealed class GameFixture
         string bepinex = Path.Combine(Dir, "BepInEx");
         Install(bepinex, "Tester-Mod13", true, "Sample.dll", "patchers/Tester-Mod13/Patch.dll", "core/Tester-Mod13/Core.dll");
         Install(bepinex, "Tester-Off", false);
-        Install(bepinex, "Tester-Half", true, "patchers/Tester-Half/Half.dll.old");
+        Install(bepinex, "Tester-Half", true, "patchers/Tester-Half/Half.dll.old", "core/Tester-Half/");
+        Install(bepinex, "Tester-Bare", false, "core/Tester-Bare/");
         Install(bepinex, "Tester-Mod11", true, "Mod11.dll", "patchers/Tester-Mod11/Patch.dll", "core/Tester-Mod11/Core.dll");
         Install(Path.Combine(Dir, "LethalModManager", "Profiles", "Saved1", "BepInEx"), "Tester-Mod14", true, "patchers/", "core/");
         Directory.CreateDirectory(Path.Combine(Dir, "LethalModManager", "ModStorage"));

@@ -32,6 +32,7 @@ public class LocalTests(GameFixture game)
         Assert.True(states["Mod13"]);
         Assert.False(states["Off"]);
         Assert.False(states["Half"]);
+        Assert.False(states["Bare"]);
     }
 
     [Fact]
