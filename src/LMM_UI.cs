@@ -529,7 +529,9 @@ namespace LethalModManager
 
                     if (SaveProfileButtonText.text == "Delete Profile")
                     {
+                        Directory.Delete(Path.Combine(ModManager.DIR_Profiles.FullName, ProfileName), true);
                         LMM_UI.Instance.UpdateProfileSelection(ProfileSelectionDropdown, true);
+                        ProfileSelectionDropdown.onValueChanged.Invoke(ProfileSelectionDropdown.value);
                         return;
                     }
 

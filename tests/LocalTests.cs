@@ -88,6 +88,12 @@ public class LocalTests(GameFixture game)
         Assert.True(File.Exists(Path.Combine(fresh, "BepInEx", "core", "BepInEx.Preloader.dll")));
         Assert.True(File.Exists(Path.Combine(fresh, "BepInEx", "plugins", "veldaro-LethalModManager", "LethalModManager.dll")));
         Assert.Equal(("Fresh", "Delete Profile"), (dropdown.options.Last().text, Button()));
+
+        game.Run($"type {Local}/SaveProfile Saved1", $"click {Local}/SaveProfileButton", "wait 2");
+        Assert.False(Directory.Exists(Path.Combine(game.Dir, "LethalModManager", "Profiles", "Saved1")));
+        Assert.DoesNotContain(dropdown.options, o => o.text == "Saved1");
+        Assert.DoesNotContain("Mod14 v1.0.0", game.Labels("Local"));
+        Assert.Equal(("Main Directory", "New Profile"), (input.text, Button()));
         game.Run($"select {Local}/ProfileSelectionDropdown 0");
     }
 }
