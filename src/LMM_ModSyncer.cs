@@ -75,21 +75,34 @@ namespace LethalModManager
             ModManager.MLS.LogFatal($"JOINING LOBBY WITH MOD SYNC {sync_code}");
             using WebClient client = new WebClient();
             string url = $"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/get/{Uri.EscapeDataString(sync_code)}";
-            string join_data = client.DownloadString(url);
-            ModManager.MLS.LogFatal(join_data);
-            // The profile text carries a plain prefix line ahead of the base64 body, and it must
-            // be stripped before decoding or FromBase64String throws.
-            join_data = join_data.Replace("#lethalmodmanager\n", ""); // This prefix isn't base64
-            join_data = Encoding.ASCII.GetString(Convert.FromBase64String(join_data));
-            ModManager.MLS.LogFatal(join_data);
-            Dictionary<string, object> lmm_data = JsonConvert.DeserializeObject<Dictionary<string, object>>(join_data);
-            ModManager.MLS.LogWarning(lmm_data);
-            // The "Mods" entry arrives as a JSON object inside an object-valued dictionary, so it
-            // is re-serialized through ToString and parsed again into name-to-int pairs.
-            Dictionary<string, int> lmm_mods = JsonConvert.DeserializeObject<Dictionary<string, int>>(lmm_data["Mods"].ToString()); // Due to ModProfile being sent as JSON with object values
-            ModManager.MLS.LogWarning(lmm_mods);
+            Dictionary<string, int> lmm_mods;
+            string instd;
+            // A profile that can't be fetched or read (server unreachable, code unknown or
+            // expired, body not base64) leaves nothing to sync, so the join goes through the
+            // game's normal joinable check, as for a lobby with no sync code.
+            try
+            {
+                string join_data = client.DownloadString(url);
+                ModManager.MLS.LogFatal(join_data);
+                // The profile text carries a plain prefix line ahead of the base64 body, and it must
+                // be stripped before decoding or FromBase64String throws.
+                join_data = join_data.Replace("#lethalmodmanager\n", ""); // This prefix isn't base64
+                join_data = Encoding.ASCII.GetString(Convert.FromBase64String(join_data));
+                ModManager.MLS.LogFatal(join_data);
+                Dictionary<string, object> lmm_data = JsonConvert.DeserializeObject<Dictionary<string, object>>(join_data);
+                ModManager.MLS.LogWarning(lmm_data);
+                // The "Mods" entry arrives as a JSON object inside an object-valued dictionary, so it
+                // is re-serialized through ToString and parsed again into name-to-int pairs.
+                lmm_mods = JsonConvert.DeserializeObject<Dictionary<string, int>>(lmm_data["Mods"].ToString()); // Due to ModProfile being sent as JSON with object values
+                ModManager.MLS.LogWarning(lmm_mods);
 
-            string instd = lmm_data["Configs"].ToString();
+                instd = lmm_data["Configs"].ToString();
+            }
+            catch (Exception ex)
+            {
+                ModManager.MLS.LogError($"Mod sync profile {sync_code} could not be read: {ex.Message}");
+                return true;
+            }
            
             if(ModManager.SharedRequiredInstantLoading.Value)
             {

@@ -173,6 +173,10 @@ public class SyncTests(GameFixture game)
         Join("C");
         ModManager.SharedRequiredInstantLoading.Value = false;
         Assert.Equal($"Joined lobby {c.Id}", Loading);
+
+        Lobby expired = MakeLobby("Expired", ("LethalModManager", "0.1.6"), ("LMM_Sync", "expired"), ("LMM_Mods", "1"));
+        Join("Expired");
+        Assert.Equal($"Joined lobby {expired.Id}", Loading);
     }
 
     [Fact]
