@@ -43,8 +43,8 @@ namespace LethalModManager
                 object CurrentItem = Enumerator.Current;
                 if(YieldPrefix != null) YieldPrefix(CurrentItem);
                 // Each item of the wrapped enumerator is yielded once; with no YieldAction the
-                // wrapper yields null rather than the original item.
-                yield return YieldAction != null ? YieldAction(CurrentItem) : null;
+                // original item is yielded, so waits and nested coroutines keep their effect.
+                yield return YieldAction != null ? YieldAction(CurrentItem) : CurrentItem;
                 if(YieldPostfix != null) YieldPostfix(CurrentItem);
             }
             if(EnumeratorPostfix != null) EnumeratorPostfix();

@@ -10,12 +10,11 @@ namespace LethalModManager;
 /// Serializes a ModInfo as its "Creator-Name-Version" string and reads it back through
 /// ModInfo.Parse, so equal strings yield the same cached instance.
 /// </summary>
-[JsonConverter(typeof(ModInfo))]
 internal class ModInfoConverter : JsonConverter<ModInfo>
 {
     public override void WriteJson(JsonWriter writer, ModInfo value, JsonSerializer serializer)
     {
-        writer.WriteValue(value.ToString());
+        writer.WriteValue(value.Full_Version ?? value.Full_Name);
     }
 
     public override ModInfo? ReadJson(JsonReader reader, Type objectType, ModInfo? existingValue, bool hasExistingValue, JsonSerializer serializer)
@@ -32,6 +31,7 @@ internal class ModInfoConverter : JsonConverter<ModInfo>
 /// Identifies a mod by creator, name and optional version. Full_Name and Full_Version are kept in
 /// step with these by the constructor and setters.
 /// </summary>
+[JsonConverter(typeof(ModInfoConverter))]
 public class ModInfo
 {
     /// <summary>

@@ -23,10 +23,7 @@ public class Profile
 public class LocalMod
 {
     public Profile LinkedProfile;
-    /// <summary>
-    /// Static, so it is one value shared by every LocalMod.
-    /// </summary>
-    public static ModManifestV1 Manifest;
+    public ModManifestV1 Manifest;
     public ModInfo Mod;
     public List<string> LinkedConfigs;
     

@@ -16,6 +16,7 @@ public class VersionListing
     public string Name { get => Info.Name; }
     public string Full_Name { get => Info.Full_Name; }
 
+    [JsonProperty("version_number")]
     public Version Version;
     [JsonProperty("full_name")]
     public string Full_Version;
