@@ -146,10 +146,14 @@ namespace LethalModManager
         [HarmonyPatch(typeof(SteamLobbyManager), "OnEnable")]
         private static void FixLobbySearchList(SteamLobbyManager __instance, Transform ___levelListContainer)
         {
-            ContentSizeFitter fitter = ___levelListContainer.gameObject.AddComponent<ContentSizeFitter>();
+            // The list is enabled again each time it is reopened; the components added the first
+            // time are reused.
+            ContentSizeFitter fitter = ___levelListContainer.GetComponent<ContentSizeFitter>();
+            if (fitter == null) fitter = ___levelListContainer.gameObject.AddComponent<ContentSizeFitter>();
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            VerticalLayoutGroup verticalLayoutGroup = ___levelListContainer.gameObject.AddComponent<VerticalLayoutGroup>();
+            VerticalLayoutGroup verticalLayoutGroup = ___levelListContainer.GetComponent<VerticalLayoutGroup>();
+            if (verticalLayoutGroup == null) verticalLayoutGroup = ___levelListContainer.gameObject.AddComponent<VerticalLayoutGroup>();
             // Slots keep their own height, and the ContentSizeFitter grows the container to fit
             // them.
             verticalLayoutGroup.childControlHeight = false;

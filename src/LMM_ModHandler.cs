@@ -194,8 +194,8 @@ internal static class LMM_ModHandler
         QueuedDownloads.Remove(FullVersion);
         FinishedDownloads.Add(FullVersion);
         if (ProfileDirectory is null) return;
-        ExtractModToProfile(ModToDownload, ModPath, ProfileDirectory, IgnoreConfigs);
-        ExtractingMods.Remove(FullVersion);
+        try { ExtractModToProfile(ModToDownload, ModPath, ProfileDirectory, IgnoreConfigs); }
+        finally { ExtractingMods.Remove(FullVersion); }
     }
 
     /// <summary>
@@ -366,8 +366,10 @@ internal static class LMM_ModHandler
                     }
                     ThunderstoreData.Add(Mod.Full_Name, Mod);
                 }
-            } catch (Exception E)
+            } catch (Exception E) when (reader.TokenType == JsonToken.EndArray)
             {
+                // Reading past the array's last package ends here; any other error is a damaged
+                // file and goes on to the handling below.
                 ModManager.MLS.LogFatal("Hopefully the controlled error. (Leaving this for debugging purposes.)");
             }
             reader.Close();
@@ -489,7 +491,7 @@ internal static class LMM_ModHandler
                 await Task.Run(() => SetThunderstoreData(ResultReader));
                 ModManager.MLS.LogWarning("3/3: DONE SETTING THUNDERSTORE API DATA.");
             }
-            catch (Exception) { }
+            catch (Exception Ex) { ModManager.MLS.LogError(Ex); }
             finally { DownloadingData = false; }
         });
     }
@@ -532,7 +534,7 @@ internal static class LMM_ModHandler
                 {
                     Version = ModVersion, Active = true, Size = Size, Icon = $"file:///{PluginDirectory.FullName}\\icon.png"
                 };
-                ModListing.Versions.Add(ModVersionListing);
+                if (!ModListing.Versions.Contains(ModVersionListing)) ModListing.Versions.Add(ModVersionListing);
 
                 if (File.Exists(Path.Combine(PluginDirectory.FullName, "manifest.json")))
                 {

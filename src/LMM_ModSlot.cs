@@ -277,8 +277,10 @@ namespace LethalModManager
 
         public void OnDestroy()
         {
-            // Removing a slot marks the whole UI for a rebuild.
+            // Removing a slot marks the whole UI for a rebuild, and releases its logo and request.
             LMM_UI.UpdateUI = true;
+            if (DownloadedTexture != null) Destroy(DownloadedTexture);
+            LogoRequest?.Dispose();
         }
 
         public void UpdateDataLayout()
@@ -321,7 +323,10 @@ namespace LethalModManager
                 yield return LogoRequest.SendWebRequest();
                 if (Logo.Equals(null)) yield break;
                 if (LogoRequest.result is UnityWebRequest.Result.ConnectionError or UnityWebRequest.Result.ProtocolError)
+                {
+                    LogoRequest.Dispose();
                     LogoRequest = UnityWebRequestTexture.GetTexture(MediaUrl);
+                }
                 else
                 {
                     if (DownloadedTexture != null) Destroy(DownloadedTexture);

@@ -658,7 +658,10 @@ namespace LethalModManager
                         string V4Input = "#lethalmodmanager\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(Data)));
 
                         web.Headers.Add("Content-Type", "application/octet-stream");
-                        string ret = web.UploadString($"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/create/", V4Input);
+                        string ret;
+                        // A failed upload shows "Failed" just as an answer without a key does.
+                        try { ret = web.UploadString($"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/create/", V4Input); }
+                        catch (WebException Ex) { ModManager.MLS.LogError(Ex.Message); FailedOpenLobby = Time.time + 1f; return; }
                         var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(ret);
                         ModManager.MLS.LogWarning(ret);
                         if (!json.TryGetValue("key", out var key))

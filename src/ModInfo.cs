@@ -191,14 +191,15 @@ public class ModInfo
     }
     public bool Equals(ModInfo B)
     {
-        return GetHashCode() == B.GetHashCode();
+        return B is not null && Creator == B.Creator && Name == B.Name && Version == B.Version;
     }
     public override bool Equals(object obj)
     {
-        return GetHashCode() == obj.GetHashCode();
+        return Equals(obj as ModInfo);
     }
     /// <summary>
-    /// Equality and the == and != operators compare this hash of Creator, Name and Version.
+    /// Equality and the == and != operators compare Creator, Name and Version; this hash is built
+    /// from the same three.
     /// </summary>
     public override int GetHashCode()
     {
@@ -207,11 +208,11 @@ public class ModInfo
     public static bool operator ==(ModInfo A, ModInfo B)
     {
         // Two nulls are equal. One null is never equal to a non-null mod.
-        return A?.GetHashCode() == B?.GetHashCode();
+        return A is null ? B is null : A.Equals(B);
     }
     public static bool operator !=(ModInfo A, ModInfo B)
     {
-        return A?.GetHashCode() != B?.GetHashCode();
+        return !(A == B);
     }
     #endregion
 }
