@@ -81,6 +81,8 @@ public sealed class GameFixture
         Until(() => GameScreen.Resolve("Canvas/LaunchSettingsPanels/OnlineButton")?.activeInHierarchy == true);
         Run("click Canvas/LaunchSettingsPanels/OnlineButton");
         Until(() => GameScreen.Resolve("Canvas/MainButtons/ModsButton") != null);
+        // The start's package list is fetched before any test points ThunderstoreURL elsewhere.
+        Until(() => LMM_ModHandler.TS_Search.Count > 0);
     }
 
     public string Log { get { lock (log) return log.ToString(); } }
