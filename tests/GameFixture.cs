@@ -108,11 +108,10 @@ public sealed class GameFixture
 
     public List<string> Labels(string panel) => Slots(panel).Select(s => s.Label.text).ToList();
 
-    /// <summary>Opens the canvas on the Thunderstore panel once the catalogue is parsed and its first page drawn.</summary>
+    /// <summary>Opens the canvas on the Thunderstore panel (the catalogue was parsed at boot) once its first page is drawn.</summary>
     public void OpenCatalogue()
     {
         Run("click Canvas/MainButtons/ModsButton", $"click {Canvas}/Menu/TS_Show");
-        Until(() => LMM_ModHandler.TS_Search.Count > 0);
         Run($"type {Canvas}/Menu/Actions/Thunderstore/Search ", $"click {Canvas}/Menu/Actions/Thunderstore/SearchButton", $"select {Canvas}/Menu/Actions/Thunderstore/CountDropdown 0");
         Until(() => Slots("Thunderstore").Count > 0);
     }
