@@ -82,8 +82,8 @@ namespace LethalModManager
 
             __instance.serverListBlankText.text = "Loading server list...";
             LobbySlot[] LobbySlots = Object.FindObjectsOfType<LobbySlot>();
-            foreach (LobbySlot Destroy in LobbySlots)
-                Object.Destroy(Destroy.gameObject);
+            foreach (LobbySlot Slot in LobbySlots)
+                Object.Destroy(Slot.gameObject);
 
             Debug.Log("Requested server list");
             GameNetworkManager.Instance.waitingForLobbyDataRefresh = true;

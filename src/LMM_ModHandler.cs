@@ -398,10 +398,10 @@ internal static class LMM_ModHandler
         // Counts dependents per mod and per version. Index 0 of Versions is treated as the current
         // version for CurrentDependents. OnceDependents counts each depending package at most
         // once, however many of its versions list the dependency.
-        foreach (KeyValuePair<string, ModListing> Variables in ThunderstoreData) { 
+        foreach (KeyValuePair<string, ModListing> Entry in ThunderstoreData) { 
             List<ModListing> ModsTracking = [];
             List<VersionListing> VersionsTracking = [];
-            List<VersionListing> ModVersions = Variables.Value.Versions;
+            List<VersionListing> ModVersions = Entry.Value.Versions;
             for (int i = 0; i < ModVersions.Count; i++)
             {
                 VersionListing ModVersion = ModVersions[i];
@@ -538,15 +538,15 @@ internal static class LMM_ModHandler
 
                 if (File.Exists(Path.Combine(PluginDirectory.FullName, "manifest.json")))
                 {
-                    var NewModVersion = JsonConvert.DeserializeObject<ModManifestV1>(File.ReadAllText(Path.Combine(PluginDirectory.FullName, "manifest.json")));
-                    if (NewModVersion is null) continue;
-                    ModVersionListing.Version = NewModVersion.Version;
-                    ModVersionListing.Desc = NewModVersion?.Desc;
-                    ModVersionListing.Dependencies = NewModVersion.Dependencies;
+                    var Manifest = JsonConvert.DeserializeObject<ModManifestV1>(File.ReadAllText(Path.Combine(PluginDirectory.FullName, "manifest.json")));
+                    if (Manifest is null) continue;
+                    ModVersionListing.Version = Manifest.Version;
+                    ModVersionListing.Desc = Manifest?.Desc;
+                    ModVersionListing.Dependencies = Manifest.Dependencies;
                     LocalMods.TryAdd(DirModInfo.Full_Name, ModListing);
-                    NewModVersion.UserEnabled = true;
-                    NewModVersion.DirectoryPath = PluginDirectory.FullName;
-                    Mods.TryAdd(ModListing.Full_Name, NewModVersion);
+                    Manifest.UserEnabled = true;
+                    Manifest.DirectoryPath = PluginDirectory.FullName;
+                    Mods.TryAdd(ModListing.Full_Name, Manifest);
                     continue;
                 }
                 LocalMods.TryAdd(DirModInfo.Full_Name, ModListing);
@@ -563,11 +563,11 @@ internal static class LMM_ModHandler
             ModInfo DirModInfo = ModInfo.Parse(PluginDirectory.Name);
             // Entries already found through loaded plugins keep their data.
             if (Mods.ContainsKey(DirModInfo.Full_Name)) { continue; }
-            var ModVersion = JsonConvert.DeserializeObject<ModManifestV1>(File.ReadAllText(ManifestURI));
-            if (ModVersion is null) continue;
-            ModVersion.UserEnabled = Enabled;
-            ModVersion.DirectoryPath = PluginDirectory.FullName;
-            Mods.TryAdd(DirModInfo.Full_Name, ModVersion);
+            var Manifest = JsonConvert.DeserializeObject<ModManifestV1>(File.ReadAllText(ManifestURI));
+            if (Manifest is null) continue;
+            Manifest.UserEnabled = Enabled;
+            Manifest.DirectoryPath = PluginDirectory.FullName;
+            Mods.TryAdd(DirModInfo.Full_Name, Manifest);
         }
         // This portion handles patchers.
         foreach (string IsolatedPatch in Directory.GetDirectories(Path.Combine(AltPluginsFolder.Parent.FullName, "patchers")))
@@ -577,8 +577,8 @@ internal static class LMM_ModHandler
             bool Enabled = Directory.GetFiles(IsolatedPatch, "*.old", SearchOption.AllDirectories).Length == 0;
             DirectoryInfo IsolatedPatchDirectory = new(IsolatedPatch);
             ModInfo DirModInfo = ModInfo.Parse(IsolatedPatchDirectory.Name);
-            if (!Mods.TryGetValue(DirModInfo.Full_Name, out ModManifestV1 ModVersion)) { continue; }
-            ModVersion.UserEnabled &= Enabled;
+            if (!Mods.TryGetValue(DirModInfo.Full_Name, out ModManifestV1 Manifest)) { continue; }
+            Manifest.UserEnabled &= Enabled;
         }
         // This portion handles cores.
         foreach (string IsolatedCore in Directory.GetDirectories(Path.Combine(AltPluginsFolder.Parent.FullName, "core")))
@@ -586,8 +586,8 @@ internal static class LMM_ModHandler
             bool Enabled = Directory.GetFiles(IsolatedCore, "*.old", SearchOption.AllDirectories).Length == 0;
             DirectoryInfo IsolatedCoreDirectory = new(IsolatedCore);
             ModInfo DirModInfo = ModInfo.Parse(IsolatedCoreDirectory.Name);
-            if (!Mods.TryGetValue(DirModInfo.Full_Name, out ModManifestV1 ModVersion)) { continue; }
-            ModVersion.UserEnabled &= Enabled;
+            if (!Mods.TryGetValue(DirModInfo.Full_Name, out ModManifestV1 Manifest)) { continue; }
+            Manifest.UserEnabled &= Enabled;
         }
         return Mods;
     }

@@ -76,7 +76,7 @@ namespace LethalModManager
             using WebClient client = new WebClient();
             string url = $"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/get/{Uri.EscapeDataString(sync_code)}";
             Dictionary<string, int> lmm_mods;
-            string instd;
+            string configs;
             // A profile that can't be fetched or read (server unreachable, code unknown or
             // expired, body not base64) leaves nothing to sync, so the join goes through the
             // game's normal joinable check, as for a lobby with no sync code.
@@ -96,7 +96,7 @@ namespace LethalModManager
                 lmm_mods = JsonConvert.DeserializeObject<Dictionary<string, int>>(lmm_data["Mods"].ToString()); // Due to ModProfile being sent as JSON with object values
                 ModManager.MLS.LogWarning(lmm_mods);
 
-                instd = lmm_data["Configs"].ToString();
+                configs = lmm_data["Configs"].ToString();
             }
             catch (Exception ex)
             {
@@ -131,8 +131,8 @@ namespace LethalModManager
                 }
             }
 
-            LMM_UI.ConfigsToDownload = instd;
-            ModManager.MLS.LogFatal(instd);
+            LMM_UI.ConfigsToDownload = configs;
+            ModManager.MLS.LogFatal(configs);
 
             // Old slots are cleared before listing this lobby's mods; their coroutines are stopped
             // first so none keeps running on a destroyed object. Destroy waits for the end of the

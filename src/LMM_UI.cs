@@ -655,12 +655,12 @@ namespace LethalModManager
                         // The upload body is a "#lethalmodmanager" header line followed by Base64
                         // of the ASCII-encoded JSON, which holds the mod list and compressed
                         // configs.
-                        string V4Input = "#lethalmodmanager\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(Data)));
+                        string UploadBody = "#lethalmodmanager\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(Data)));
 
                         web.Headers.Add("Content-Type", "application/octet-stream");
                         string ret;
                         // A failed upload shows "Failed" just as an answer without a key does.
-                        try { ret = web.UploadString($"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/create/", V4Input); }
+                        try { ret = web.UploadString($"{ModManager.ThunderstoreURL.Value}/api/experimental/legacyprofile/create/", UploadBody); }
                         catch (WebException Ex) { ModManager.MLS.LogError(Ex.Message); FailedOpenLobby = Time.time + 1f; return; }
                         var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(ret);
                         ModManager.MLS.LogWarning(ret);
@@ -704,10 +704,10 @@ namespace LethalModManager
                         if (ModSlot != null && (ModSlot.State == ModSlotState.Preferred || ModSlot.State == ModSlotState.Forced))
                             ModSlot.ModInfo.Download(false, ModManager.JoiningLobbyId.ToString(), true, true);
                     }
-                    string MT3DPath = Path.Combine(ModManager.DIR_TempProfiles.FullName, ModManager.JoiningLobbyId.ToString());
+                    string TempProfilePath = Path.Combine(ModManager.DIR_TempProfiles.FullName, ModManager.JoiningLobbyId.ToString());
                     // The trailing separator stops a sibling folder that shares the prefix, such
                     // as "BepInEx2", from passing the StartsWith check.
-                    string ConfigRoot = Path.GetFullPath(Path.Combine(MT3DPath, "BepInEx")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    string ConfigRoot = Path.GetFullPath(Path.Combine(TempProfilePath, "BepInEx")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                     // The config blob is a series of "LMM$relative/path\n" header lines, each
                     // followed by that file's contents up to the next header. [4..^1] strips the
@@ -716,7 +716,7 @@ namespace LethalModManager
                     while (NewFile.Success)
                     {
                         ModManager.MLS.LogWarning(NewFile.Index);
-                        string FilePath = Path.Combine(MT3DPath, "BepInEx", NewFile.Value[4..^1].Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar));
+                        string FilePath = Path.Combine(TempProfilePath, "BepInEx", NewFile.Value[4..^1].Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar));
                         // Content starts right after the header, so the cursor must be taken
                         // before NextMatch replaces NewFile.
                         int cursor = NewFile.Index + NewFile.Length;

@@ -120,10 +120,10 @@ namespace LethalModManager
                 Child.sizeDelta = new Vector2(ITEM_WIDTH - 2f, 134f);
                 // Row and column come from the count of active items so far, so inactive children
                 // take no slot and share the next active one's position.
-                float incalc = Mathf.Floor(ActiveItemCount / ModsInLine);
+                float Row = Mathf.Floor(ActiveItemCount / ModsInLine);
                 // Each item is centred in its column with x measured from the container's centre;
                 // rows step down 135 units.
-                Child.anchoredPosition = new Vector3((ActiveItemCount % ModsInLine + 0.5f) * ITEM_WIDTH - ContainerWidth / 2f, incalc * -135f - 1f);
+                Child.anchoredPosition = new Vector3((ActiveItemCount % ModsInLine + 0.5f) * ITEM_WIDTH - ContainerWidth / 2f, Row * -135f - 1f);
                 if(Child.gameObject.activeSelf) ActiveItemCount++;
             }
             Content.Find<RectTransform>().offsetMax = Vector2.zero;

@@ -103,14 +103,14 @@ public class ModInfo
 
     public ModListing GetMod()
     {
-        return LMM_ModHandler.ThunderstoreData.TryGetValue(Full_Name, out var a) ? a : null;
+        return LMM_ModHandler.ThunderstoreData.TryGetValue(Full_Name, out var Listing) ? Listing : null;
     }
     public VersionListing GetVersion(ModListing AltModClassData = null)
     {
-        var a = AltModClassData ?? GetMod();
+        var Listing = AltModClassData ?? GetMod();
         // Needs an exact version match. A null Version only matches listings whose Version is also
         // null.
-        return a?.Versions?.FirstOrDefault((x) => x.Version == Version);
+        return Listing?.Versions?.FirstOrDefault((x) => x.Version == Version);
     }
     public void Download(bool IncludeDependencies = true, string Profile = null, bool SaveToTempProfile = false, bool IgnoreConfigs = false)
     {
@@ -154,13 +154,13 @@ public class ModInfo
             var SplitStr = ModVersionString.Split('-');
             // A trailing segment that parses as a version takes one more segment off the end. The
             // name is always the last segment before it.
-            var Offset = Version.TryParse(SplitStr[SplitStr.Length - 1], out var Temp) ? 2 : 1;
+            var Offset = Version.TryParse(SplitStr[SplitStr.Length - 1], out var ParsedVersion) ? 2 : 1;
 
             // The creator keeps any dashes of its own, e.g. "a-b-Mod-1.0" gives creator "a-b",
             // name "Mod" and version 1.0.
             _Creator = string.Join('-', SplitStr, 0, SplitStr.Length - Offset);
             Name = SplitStr[SplitStr.Length - Offset];
-            Version = Temp;
+            Version = ParsedVersion;
         }
     }
     public ModInfo WithVersion(Version ModVersion)
@@ -172,14 +172,14 @@ public class ModInfo
     #region Parsers & Comparers
     public static ModInfo Parse(string input)
     {
-        if (CachedModInfos.TryGetValue(input, out var a)) return a;
+        if (CachedModInfos.TryGetValue(input, out var Cached)) return Cached;
 
         var SplitStr = input.Split('-');
-        var Offset = Version.TryParse(SplitStr[SplitStr.Length - 1], out var Temp) ? 2 : 1;
+        var Offset = Version.TryParse(SplitStr[SplitStr.Length - 1], out var ParsedVersion) ? 2 : 1;
 
         // Example: "BepInEx-BepInExPack-5.4.2100" gives creator BepInEx, name BepInExPack and
         // version 5.4.2100. Without a version, the last segment is the name and Version is null.
-        return CachedModInfos[input] = new(string.Join('-', SplitStr, 0, SplitStr.Length - Offset), SplitStr[SplitStr.Length - Offset], Temp);
+        return CachedModInfos[input] = new(string.Join('-', SplitStr, 0, SplitStr.Length - Offset), SplitStr[SplitStr.Length - Offset], ParsedVersion);
     }
     public static bool TryParse(string input, out ModInfo result)
     {
