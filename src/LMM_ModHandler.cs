@@ -698,7 +698,7 @@ internal static class LMM_ModHandler
     /// </summary>
     [HarmonyPatch(typeof(MenuManager), "Start")]
     [HarmonyPostfix]
-    [HarmonyPriority(700)]
+    [HarmonyPriority(Priority.VeryHigh)]
     private static void AddMods(MenuManager __instance)
     {
         // The init scene has no real menu, so no button is added there.

@@ -29,7 +29,7 @@ namespace LethalModManager
             }
             if(ModManager.ModSyncKey == null) return;
             ModManager.MLS.LogInfo($"Lobby created");
-            lobby.SetData("LethalModManager", "0.1.6");
+            lobby.SetData("LethalModManager", ModManager.ModVersion);
             lobby.SetData("LMM_Sync", ModManager.ModSyncKey);
             // ToString never returns null, so the "-1" fallback is never used.
             lobby.SetData("LMM_Mods", ModManager.ModSyncCount.ToString() ?? "-1");

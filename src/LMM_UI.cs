@@ -465,7 +465,7 @@ namespace LethalModManager
                 // Closing the menu drops any pending lobby join and its configs.
                 LMM_Canvas.Find<Button>("Menu/ExitAction").onClick.AddListener(() => { ConfigsToDownload = null; ModManager.JoiningLobbyId = null; LMM_Canvas.gameObject.SetActive(false); });
                 LMM_Canvas.Find<Button>("Menu/Reload").onClick.AddListener(() => LMM_ModHandler.UpdateThunderstoreData());
-                LMM_Canvas.Find<Text>("LMM/Text").text = "LethalModManager v0.1.6 by Veldaro";
+                LMM_Canvas.Find<Text>("LMM/Text").text = $"LethalModManager v{ModManager.ModVersion} by Veldaro";
 
                 #region ActionSetup
                 Actions = LMM_Canvas.Find("Menu/Actions");

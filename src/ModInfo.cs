@@ -59,7 +59,7 @@ public class ModInfo
     #region Common ModInfos
 
     public static readonly ModInfo BepInEx_Offline = new("BepInEx", "BepInExPack", new("5.4.2100"));
-    public static readonly ModInfo LethalModManager_Offline = new("veldaro", "LethalModManager", new("0.1.6"));
+    public static readonly ModInfo LethalModManager_Offline = new("veldaro", "LethalModManager", new(ModManager.ModVersion));
 
     public static ModInfo BepInEx { get { return BepInEx_Offline; } }
     public static ModInfo LethalModManager { get { return LethalModManager_Offline; } }
