@@ -438,11 +438,7 @@ internal static class LMM_ModHandler
         // Deprecated and NSFW packages are left out of search. TS_SearchChoice gets its own list
         // so it can be reordered without changing TS_Search.
         TS_Search = [.. ThunderstoreData.Select(x => x.Value).Where(x => !x.Deprecated && !x.NSFW)];
-        List<ModListing> Matches = TS_Search;
-        // This is a clone of TS_Search.
-        List<ModListing> NewTS_SearchChoice = new(Matches.Count);
-        foreach (ModListing Match in Matches) NewTS_SearchChoice.Add(Match);
-        TS_SearchChoice = NewTS_SearchChoice;
+        TS_SearchChoice = [.. TS_Search];
         LMM_UI.ResortUI = true;
         LMM_UI.UpdateModSlots = true;
     }
@@ -602,9 +598,6 @@ internal static class LMM_ModHandler
         string[] ConfigFiles = Directory.GetFiles(Paths.BepInExRootPath, "*.cfg", SearchOption.AllDirectories);
         string[] JsonFiles = Directory.GetFiles(Paths.BepInExRootPath, "*.json", SearchOption.AllDirectories);
         Dictionary<string, string> NewConfigFiles = [];
-        int ConfigsParsed = 0;
-        int ConfigsSaved = 0;
-        int TotalSizePrior = 0;
         foreach (string Config in ConfigFiles)
         {
             string[] Lines = File.ReadAllLines(Config);
@@ -653,19 +646,15 @@ internal static class LMM_ModHandler
                 if (CurrentLine.StartsWith("[") && CurrentLine.EndsWith("]") && NextLine.StartsWith("[") && NextLine.EndsWith("]" )) { continue; }
                 FinalCompiledConfig += SkimmedLines[i] + "\n";
             }
-            TotalSizePrior += Encoding.ASCII.GetByteCount(File.ReadAllText(Config));
             // Files with no settings left are not included.
             if (FinalCompiledConfig.Trim() == "" || !FinalCompiledConfig.Contains("=")) { continue; }
-            ConfigsParsed++;
             string BepInExPath = Path.GetRelativePath(Paths.BepInExRootPath, Config);
             FinalCompiledConfig = "LMM$" + BepInExPath + "\n" + FinalCompiledConfig;
             NewConfigFiles.Add(BepInExPath, FinalCompiledConfig.Trim());
         }
         foreach (string JsonRaw in JsonFiles.Where(x => Path.GetFileName(x) != "manifest.json" && Path.GetFileName(x) != "mm_v2_manifest.json"))
         {
-            ConfigsSaved++;
             var OldJson = File.ReadAllText(JsonRaw);
-            TotalSizePrior += Encoding.ASCII.GetByteCount(OldJson);
             string BepInExPath = Path.GetRelativePath(Paths.BepInExRootPath, JsonRaw);
             try {
                 // Round-tripping the JSON through Newtonsoft removes whitespace. Invalid JSON is
@@ -678,12 +667,9 @@ internal static class LMM_ModHandler
             }
             NewConfigFiles.Add(BepInExPath, OldJson);
         }
-        int TotalSize = 0;
         List<string> TrackConfigs = [];
         foreach (KeyValuePair<string, string> Config in NewConfigFiles) TrackConfigs.Add(Config.Value + "\n");
-        string Compressed = string.Join("", TrackConfigs);
-        int SizeAfter = Encoding.ASCII.GetByteCount(Compressed);
-        return Compressed;
+        return string.Join("", TrackConfigs);
     }
 
     public static bool HasInitializedThunderstoreAPI = false;
@@ -707,7 +693,7 @@ internal static class LMM_ModHandler
         var OriginalButton = __instance.menuButtons.transform.Find("HostButton").gameObject;
         var NewButton = UnityEngine.Object.Instantiate(OriginalButton, __instance.menuButtons.transform);
         var NewButtonComp = NewButton.GetComponent<Button>();
-        NewButtonComp.name = ("ModsButton");
+        NewButtonComp.name = "ModsButton";
         NewButtonComp.GetComponentInChildren<TMPro.TextMeshProUGUI>().text = ModManager.ModsButtonText.Value;
         // The clone is offset vertically from the Host button by 38.6 units times the configured
         // multiplier.

@@ -355,8 +355,7 @@ namespace LethalModManager
             ModListing ModListing = ModInfo.GetMod();
             VersionListing ModVersion = ModInfo.GetVersion(ModListing);
 
-            string Labels = ModInfo.Name.Replace('_', ' ') + (ModInfo.Version != null ? $" v{ModInfo.Version}" : "");
-            Label.text = Labels;
+            Label.text = ModInfo.Name.Replace('_', ' ') + (ModInfo.Version != null ? $" v{ModInfo.Version}" : "");
             Desc.text = ModVersion?.Desc ?? "";
 
             // The website link is hidden when the version is unknown, but only if

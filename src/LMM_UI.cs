@@ -541,7 +541,6 @@ namespace LethalModManager
                 });
                 Actions.Find<Button>("Local/LoadProfile").onClick.AddListener(() =>
                 {
-                    string ProfileName = SaveProfileInput.text.Trim();
                     for (int i = 0; i < ModManager.DoorstopSettings.Count; i++)
                     {
                         string cSetting = ModManager.DoorstopSettings[i];
@@ -731,7 +730,6 @@ namespace LethalModManager
                         File.WriteAllText(FilePath, LMM_UI.ConfigsToDownload[cursor..(NewFile.Success ? NewFile.Index - 1 : LMM_UI.ConfigsToDownload.Length)]);
                     }
 
-                    string ProfileName = SaveProfileInput.text.Trim();
                     for (int i = 0; i < ModManager.DoorstopSettings.Count; i++)
                     {
                         string cSetting = ModManager.DoorstopSettings[i];
